@@ -1,0 +1,13 @@
+namespace PrireTia.CHDU
+{
+    /// <summary>
+    /// Sections a stored message can be split into.
+    /// </summary>
+    public enum EMessagePart
+    {
+        Request,
+        Response,
+        Print,
+        Stamp
+    }
+}

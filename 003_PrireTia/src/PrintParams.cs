@@ -1,0 +1,10 @@
+using System.Xml.Serialization;
+using PrireTia.Tools;
+
+namespace PrireTia
+{        
+    public class PrintParams : SerializableDictionary
+    {
+        
+    }
+}

@@ -1,0 +1,46 @@
+using System;
+using System.Globalization;
+
+namespace PrireTia.WebClient
+{
+    public class MessageUtils
+    {
+        public static DateTime getDatetimeFromNormalizedString(string time)
+        {
+            return DateTime.ParseExact(time, "yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.CurrentCulture);
+        }
+
+        public static string getDatetimeAsNormalizedString(DateTime time)
+        {
+            string time2 = time.ToString("yyyy-MM-dd'T'HH:mm:sszzz");
+            time2 = time2.Substring(0, 22) + ":00";
+
+            return time2;
+        }
+
+        public static string getDatetimeAsNormalizedString()
+        {
+            return getDatetimeAsNormalizedString(DateTime.Now);
+        }
+
+        public static long getNormalizedDatetimeAsLong(string dttm)
+        {
+            throw new Exception("Neimplementovane");
+        }
+
+        public static string getNormalizedDatetimeAsString(string dttm)
+        {
+            return DateTime.ParseExact(dttm,"yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.CurrentCulture).ToString("d.M.yyyy H:mm:ss");
+        }
+
+        public static string getDatetimeAsString(DateTime time)
+        {
+            return time.ToString("d.M.yyyy H:mm:ss");
+        }
+
+        public static string getDatetimeAsString()
+        {
+            return getDatetimeAsString(DateTime.Now);
+        }
+    }
+}
