@@ -8,5 +8,9 @@ namespace PrireTia.CHDU
         /// All is 1 + 2 = 3, the same as Hardware | ReceiptData.
         /// </summary>
         All = 0b_000001 + 0b_000010,
+        /// <summary>
+        /// Outside All: the issue date must not be earlier than the last write to the device.
+        /// </summary>
+        IssueDateOverLastIssueDate = 0b_0100,
     }
 }

@@ -32,7 +32,7 @@ namespace PrireTia.CHDU
             if (!string.IsNullOrEmpty(Key))
             {
                 // The password both decrypts the key and must match the second field.
-                string key = PrireTia.BFunctions.Decrypt(Key, passwd);
+                string key = BFunctions.Decrypt(Key, passwd);
                 string[] delkey = key.Split('#');
                 if (delkey.Length >= 2)
                 {

@@ -273,7 +273,7 @@ namespace PrireTia.WebClient
         /// <summary>
         /// Parametre tlace
         /// </summary>
-        public Print.PrintParams PrintParams = new Print.PrintParams();
+        public PrintParams PrintParams = new PrintParams();
 
         /// <summary>
         /// Polozky

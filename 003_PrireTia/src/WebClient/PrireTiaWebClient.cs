@@ -46,8 +46,8 @@ namespace PrireTia.WebClient
 
             if (timeout > 0)
                 xmlrequest.Timeout = timeout;
-            else if (Settings.FsServiceTimeout > 0)
-                xmlrequest.Timeout = Settings.FsServiceTimeout;
+            else if (PrireTia.Settings.FsServiceTimeout > 0)
+                xmlrequest.Timeout = PrireTia.Settings.FsServiceTimeout;
 
             Stopwatch stopwatch = new Stopwatch();
 
@@ -126,7 +126,7 @@ namespace PrireTia.WebClient
                 
                 response.RequestMessage = creator.body;
 
-                if (mode == PrireTiaWebClientSendMode.None)
+                if (mode == PrireTiaWebClientSendMode.NotSet)
                     throw new Exception("PrireTiaWebClientSendMode not set");
 
                 string url = MessageConstants.EKASA_URL;
