@@ -1,96 +1,8 @@
 using Microsoft.Win32;
 
-namespace GaldaVik
+namespace eKasaRestServer
 {
-  class SQL { 
-    public static string CreateDatabaseScript()
-    {
-      // Builds the current schema in one transaction, so a failed statement leaves no half-made
-      // database. The receipts, items and unsentreceipts tables already hold the columns the later
-      // ALTER scripts add, so those scripts apply only to databases made before them.
-      return @"BEGIN TRANSACTION;
-                            CREATE TABLE IF NOT EXISTS 'receipts' (
-	                            'id'	INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT UNIQUE,
-	                            'uid'	TEXT NOT NULL,
-	                            'amount'	TEXT NOT NULL,
-	                            'receiptnumber'	TEXT,
-	                            'intreceiptnumber'	TEXT,
-	                            'date'	TEXT,
-	                            'mod'	TEXT,
-	                            'paycard'	TEXT,
-	                            'paycash'	TEXT,
-                                'paystr'	TEXT,
-	                            'xmldata'	TEXT,
-	                            'receipttype'	TEXT,
-	                            'invoicenumber'	TEXT,
-	                            'taxbasebasic'	TEXT,
-	                            'taxbasereduced'	TEXT,
-	                            'basicvatamount'	TEXT,
-	                            'reducedvatamount'	TEXT,
-	                            'taxfreeamount'	TEXT,
-                                'change'    TEXT
-                            );
-                            CREATE TABLE IF NOT EXISTS 'unsentreceipts' (
-	                            'id'	INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT UNIQUE,
-	                            'date'	TEXT NOT NULL,
-	                            'uid'	TEXT NOT NULL,
-	                            'state'	TEXT NOT NULL,
-	                            'print'	TEXT NOT NULL,
-                                'blockid'	TEXT NOT NULL
-                            );
-                            CREATE TABLE IF NOT EXISTS 'items' (
-	                            'id'	INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT UNIQUE,
-	                            'receiptid'	INTEGER NOT NULL,
-	                            'name'	TEXT,
-                                'mj'	TEXT,
-	                            'unitprice'	TEXT,
-	                            'price'	TEXT,
-	                            'vatrate'	TEXT,
-	                            'quantity'	INTEGER,
-	                            'refid'	TEXT,
-                                'voucher' TEXT
-                            );
-                            CREATE TABLE IF NOT EXISTS 'environment' (
-	                            'id'	INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT UNIQUE,
-	                            'name'	TEXT NOT NULL,
-	                            'value'	TEXT,
-	                            'enabled'	TEXT
-                            );
-                            INSERT INTO 'environment' ('id','name','value','enabled') VALUES (0,'Vystavil','Predavac 1','true'),
-                             (1,'DriverPass','',''),
-                             (2,'EnablePohoda','','false'),
-                             (3,'PohodaIn','C:/eKasa/in.xml',''),
-                             (4,'PohodaOut','C:/eKasa/out.xml',''),
-                             (5,'ProtocolID','1074E0DF-CA98-4DD2-8E6C-6CEF88506C18',NULL),
-                             (6,'DeveloperMode','','false'),
-                             (7,'OnStartup','','false'),
-                             (8,'InitSetup','','true'),
-                             (9,'Zakaznik','','false'),
-                             (10,'AfterFooter','Ďakujeme za nákup','false'),
-                             (11,'LineLength','48',''),
-                             (12,'IUInitSetup','','true'),
-                             (13,'AUInitSetup','','true'),
-                             (14,'Servis','','false'),
-                             (15,'UseReverse','','true'),
-                             (16,'EnableMRP','','false'),
-                             (17,'EnableErrors','','true'),
-                             (18,'SendErrors','','true'),
-                             (19,'EnableTerminal','','false'),
-                             (20,'TerminalPOST','',''),
-                             (21,'TerminalGET','',''),
-                             (22,'PohodaPath','C:/Program Files (x86)/STORMWARE/POHODA SK/Pohoda.exe',''),
-                             (23,'PohodaUser','Admin',''),
-                             (24,'PohodaPass','admin',''),
-                             (25,'EnableVydajka','','false'),
-                             (26,'TerminalDelete','','false'),
-                             (27,'VydajkaAuto','','true'),
-                             (28,'UseLogo','','true'),
-                             (29,'EnableStore','','false'),
-                             (30,'PohodaIco','',''),
-                             (31,'PohodaDbName','','');
-                            COMMIT;";
-    }
-
+  partial class SQL { 
     public static string UpdateIUFirstLoadScript()
     {
       // Settings added after the first schema get an id from AUTOINCREMENT. Name is not unique, so
@@ -183,6 +95,12 @@ namespace GaldaVik
       // NULL.
       return @"ALTER TABLE 'unsentreceipts'
                             ADD 'blockid' TEXT;";
+    }
+
+    public static string UpdateUnsentreceiptsAttempt()
+    {
+      return @"ALTER TABLE 'unsentreceipts'
+                            ADD 'attempt' INTEGER NOT NULL DEFAULT 0;";
     }
 
     public static string UpdateStore()

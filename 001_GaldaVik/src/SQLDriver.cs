@@ -1,10 +1,13 @@
 using GaldaVik.Properties;
 using System;
+using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
+using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 
-namespace GaldaVik
+namespace eKasaRestServer
 {
     /// <summary>
     /// Owns the local settings database file: the constructor creates it when missing, and
@@ -298,6 +301,25 @@ namespace GaldaVik
                     createCmd.ExecuteNonQuery();
                 }
 
+                SQLiteCommand checkAttempt = db_connection.CreateCommand();
+                checkAttempt.CommandText = "PRAGMA table_info(unsentreceipts)";
+                myreader = checkAttempt.ExecuteReader();
+                value = myreader.GetOrdinal("Name");
+                found = false;
+                while (myreader.Read())
+                {
+                    if (myreader.GetString(value).Equals("attempt"))
+                    {
+                        found = true;
+                    }
+                }
+                if (!found)
+                {
+                    var createCmd = db_connection.CreateCommand();
+                    createCmd.CommandText = SQL.UpdateUnsentreceiptsAttempt();
+                    createCmd.ExecuteNonQuery();
+                }
+
                 SQLiteCommand checkStore = db_connection.CreateCommand();
                 checkStore.CommandText = "SELECT COUNT(*) FROM environment WHERE name='EnableStore'";
                 myreader = checkStore.ExecuteReader();
@@ -341,6 +363,220 @@ namespace GaldaVik
             // run.
             db_connection.Close();
 
+        }
+
+        private SQLiteConnection OpenConnection()
+        {
+            SQLiteConnection db_connection = new SQLiteConnection("Data Source=" + databasePath + @";Version=3;New=False;Compress=True;");
+            db_connection.Open();
+            return db_connection;
+        }
+
+        /// <summary>
+        /// Runs a command whose values are bound as @p0, @p1, ... in order. Returns the last
+        /// inserted row id.
+        /// </summary>
+        private long Execute(string sql, params object[] values)
+        {
+            using (SQLiteConnection db_connection = OpenConnection())
+            using (SQLiteCommand command = CreateCommand(db_connection, sql, values))
+            {
+                command.ExecuteNonQuery();
+                return db_connection.LastInsertRowId;
+            }
+        }
+
+        /// <summary>
+        /// Returns the rows of a query as text; NULL becomes an empty string.
+        /// </summary>
+        private string[,] Query(string sql, params object[] values)
+        {
+            using (SQLiteConnection db_connection = OpenConnection())
+            using (SQLiteCommand command = CreateCommand(db_connection, sql, values))
+            using (SQLiteDataReader reader = command.ExecuteReader())
+            {
+                var rows = new List<string[]>();
+                while (reader.Read())
+                {
+                    string[] row = new string[reader.FieldCount];
+                    for (int i = 0; i < row.Length; i++)
+                    {
+                        row[i] = reader.IsDBNull(i) ? string.Empty : Convert.ToString(reader.GetValue(i));
+                    }
+                    rows.Add(row);
+                }
+
+                string[,] result = new string[rows.Count, reader.FieldCount];
+                for (int r = 0; r < rows.Count; r++)
+                {
+                    for (int c = 0; c < reader.FieldCount; c++)
+                    {
+                        result[r, c] = rows[r][c];
+                    }
+                }
+                return result;
+            }
+        }
+
+        private static SQLiteCommand CreateCommand(SQLiteConnection db_connection, string sql, object[] values)
+        {
+            SQLiteCommand command = db_connection.CreateCommand();
+            command.CommandText = sql;
+            for (int i = 0; i < values.Length; i++)
+            {
+                command.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
+            }
+            return command;
+        }
+
+        /// <summary>
+        /// Returns { value, enabled } of a setting. A missing setting, NULL or any error gives empty
+        /// strings, so callers may index the result without checks, also inside catch blocks.
+        /// </summary>
+        public string[] Get(string name)
+        {
+            try
+            {
+                string[,] rows = Query("SELECT value, enabled FROM environment WHERE name = @p0 ORDER BY id LIMIT 1", name);
+                if (rows.GetLength(0) > 0)
+                {
+                    return new string[] { rows[0, 0], rows[0, 1] };
+                }
+            }
+            catch (Exception)
+            {
+            }
+            return new string[] { string.Empty, string.Empty };
+        }
+
+        /// <summary>
+        /// A null value or enabled leaves that column as it is.
+        /// </summary>
+        public void Update(string name, string value, string enabled)
+        {
+            Execute("UPDATE environment SET value = COALESCE(@p1, value), enabled = COALESCE(@p2, enabled) WHERE name = @p0", name, value, enabled);
+        }
+
+        /// <summary>
+        /// Keys are receipts columns. The date is set here as dd.MM.yyyy HH:mm:ss. Returns the new id.
+        /// </summary>
+        public string InsertReceipt(Dictionary<string, string> data)
+        {
+            var columns = new List<string>(data.Keys) { "date" };
+            var values = new List<object>();
+            foreach (string value in data.Values)
+            {
+                values.Add(value ?? string.Empty);
+            }
+            values.Add(DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss"));
+
+            string names = "'" + string.Join("','", columns) + "'";
+            string parameters = string.Join(",", Enumerable.Range(0, columns.Count).Select(i => "@p" + i));
+            return Execute("INSERT INTO receipts (" + names + ") VALUES (" + parameters + ")", values.ToArray()).ToString();
+        }
+
+        /// <summary>
+        /// Item columns as XmlHandler.items holds them: 0 name, 2 quantity, 3 VAT rate, 4 unit
+        /// price, 5 price, 6 reference receipt, 7 unit, 8 voucher.
+        /// </summary>
+        public void InsertReceiptItems(string[,] items, string receiptId)
+        {
+            for (int i = 0; i < items.GetLength(0); i++)
+            {
+                Execute("INSERT INTO items ('receiptid','name','mj','unitprice','price','vatrate','quantity','refid','voucher') VALUES (@p0,@p1,@p2,@p3,@p4,@p5,@p6,@p7,@p8)",
+                    receiptId, items[i, 0], items[i, 7], items[i, 4], items[i, 5], items[i, 3], items[i, 2], items[i, 6], items[i, 8]);
+            }
+        }
+
+        /// <summary>
+        /// The queue row takes the receipt's id, so both tables share it.
+        /// </summary>
+        public void InsertIntoUnsendReceits(string id, string date, string uid, string state, string blockId)
+        {
+            Execute("INSERT INTO unsentreceipts ('id','date','uid','state','print','blockid') VALUES (@p0,@p1,@p2,@p3,'false',@p4)", id, date, uid, state, blockId);
+        }
+
+        /// <summary>
+        /// Columns: 0 id, 1 date, 2 uid, 3 state, 4 print, 5 blockid.
+        /// </summary>
+        public string[,] GetAllUnsentReceipts()
+        {
+            return Query("SELECT id, date, uid, state, print, blockid FROM unsentreceipts ORDER BY id");
+        }
+
+        public string GetUnsentReceiptsAttempt(string id)
+        {
+            string[,] rows = Query("SELECT attempt FROM unsentreceipts WHERE id = @p0", id);
+            return rows.GetLength(0) > 0 ? rows[0, 0] : "0";
+        }
+
+        public void UpdateUnsentReceiptsAttempt(string id, int attempt)
+        {
+            Execute("UPDATE unsentreceipts SET attempt = @p1 WHERE id = @p0", id, attempt);
+        }
+
+        public void UpdateSentOfflineToOnlineReceipt(string id, string uid)
+        {
+            Execute("UPDATE receipts SET uid = @p1, mod = 'ONLINE' WHERE id = @p0", id, uid ?? string.Empty);
+        }
+
+        public void DeleteUnsendReceipt(string id)
+        {
+            Execute("DELETE FROM unsentreceipts WHERE id = @p0", id);
+        }
+
+        public void UpdatePrintToAllUnsendReceipts()
+        {
+            Execute("UPDATE unsentreceipts SET print = 'true'");
+        }
+
+        /// <summary>
+        /// Writes the receipts table with a header line, values joined by the separator.
+        /// </summary>
+        public void ExportDatabase(string separator, string path)
+        {
+            using (SQLiteConnection db_connection = OpenConnection())
+            using (SQLiteCommand command = CreateCommand(db_connection, "SELECT * FROM receipts ORDER BY id", new object[0]))
+            using (SQLiteDataReader reader = command.ExecuteReader())
+            using (StreamWriter writer = new StreamWriter(path, false, Encoding.UTF8))
+            {
+                string[] row = new string[reader.FieldCount];
+                for (int i = 0; i < row.Length; i++)
+                {
+                    row[i] = reader.GetName(i);
+                }
+                writer.WriteLine(string.Join(separator, row));
+
+                while (reader.Read())
+                {
+                    for (int i = 0; i < row.Length; i++)
+                    {
+                        row[i] = reader.IsDBNull(i) ? string.Empty : Convert.ToString(reader.GetValue(i));
+                    }
+                    writer.WriteLine(string.Join(separator, row));
+                }
+            }
+        }
+
+        /// <summary>
+        /// condition is the rest of the statement after WHERE. Returns "" when no row matches.
+        /// </summary>
+        public string GetReceiptId(string condition)
+        {
+            string[,] rows = Query("SELECT id FROM receipts WHERE " + condition);
+            return rows.GetLength(0) > 0 ? rows[0, 0] : string.Empty;
+        }
+
+        /// <summary>
+        /// Columns: 0 id, 1 uid, 2 amount, 3 receiptnumber, 4 intreceiptnumber, 5 date, 6 mod,
+        /// 7 paycard, 8 paycash, 9 rounding, 10 receipttype, 11 paystr, 12 invoicenumber,
+        /// 13 taxbasebasic, 14 taxbasereduced, 15 basicvatamount, 16 reducedvatamount,
+        /// 17 taxfreeamount, 18 change.
+        /// </summary>
+        public string[,] GetReceiptsByDate(string condition)
+        {
+            return Query("SELECT id, uid, amount, receiptnumber, intreceiptnumber, date, mod, paycard, paycash, rounding, receipttype, paystr, invoicenumber, " +
+                         "taxbasebasic, taxbasereduced, basicvatamount, reducedvatamount, taxfreeamount, change FROM receipts WHERE " + condition + " ORDER BY id");
         }
 
         /// <summary>

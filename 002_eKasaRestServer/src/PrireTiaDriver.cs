@@ -272,7 +272,7 @@ namespace eKasaRestServer
                         new PrireTia.PrireTiaSendRequest
                         {
                             DataXml = xml,
-                            Print = PrireTiaPrintOptions.Duplicate
+                            Print = PrireTiaPrintOptions.ToPrinter
                         });
 
                 String oldstatus = String.Empty;
@@ -282,7 +282,7 @@ namespace eKasaRestServer
                 // previous receipt's values.
                 try
                 {
-                    CHDUState state = PrireTia.PrireTia.ChduDriver.GetStatus(CHDUCheckOptions.CHDU_CHECK_GENERAL, DateTime.Now);
+                    CHDUState state = PrireTia.PrireTia.ChduDriver.GetStatus(CHDUCheckOptions.Hardware, DateTime.Now);
                     ReceiptNumber = state.LastReceiptNumber;
                     UID = prireTiaSendResult.ReceiptId;
 
@@ -556,8 +556,8 @@ namespace eKasaRestServer
             {
                 PrireTiaSendUnsendRequest unsentReceiptsSendRequest = new PrireTia.PrireTiaSendUnsendRequest()
                 {
-                    Print = PrireTiaPrintOptions.None,
-                    SendMode = PrireTiaWebClientSendMode.OnlyOne,
+                    Print = PrireTiaPrintOptions.No,
+                    SendMode = PrireTiaWebClientSendMode.NotSet,
                     FsServiceTimeout = _iTime
                 };
 
@@ -641,8 +641,8 @@ namespace eKasaRestServer
             {
                 PrireTiaSendUnsendRequest unsentReceiptsSendRequest = new PrireTia.PrireTiaSendUnsendRequest()
                 {
-                    Print = PrireTiaPrintOptions.None,
-                    SendMode = PrireTiaWebClientSendMode.OnlyOne,
+                    Print = PrireTiaPrintOptions.No,
+                    SendMode = PrireTiaWebClientSendMode.NotSet,
                     FsServiceTimeout = _iTime
                 };
 
@@ -899,7 +899,7 @@ namespace eKasaRestServer
                 new PrireTia.PrireTiaSendRequest
                 {
                     DataXml = xml,
-                    Print = PrireTiaPrintOptions.Duplicate
+                    Print = PrireTiaPrintOptions.ToPrinter
                 });
 
                 MessageBoxIcon msgIcon = MessageBoxIcon.Information;
@@ -962,7 +962,7 @@ namespace eKasaRestServer
         {
             try
             {
-                EKasaDriver.ExportChduMessages(fileName, filter, false);
+                EKasaDriver.ExportChduMessages(fileName, filter);
                 PrireTia.PrireTia.ChduDriver.StopDevice();
             }
             catch (Exception e)

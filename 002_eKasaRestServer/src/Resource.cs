@@ -158,7 +158,7 @@ namespace eKasaRestServer
             }
             var hd = new PrireTiaDriver();
             hd.Init(true, false);
-            CHDUState state = PrireTia.PrireTia.ChduDriver.GetStatus(CHDUCheckOptions.detailedStateAndCounters, DateTime.Now);
+            CHDUState state = PrireTia.PrireTia.ChduDriver.GetStatus(CHDUCheckOptions.All, DateTime.Now);
             hd.PrintCopy(state.LastReceiptNumber, state.LastReceiptDate.Year, state.LastReceiptDate.Month);
             DateTime currentTime = DateTime.Now;
             addr = context.Request.RemoteEndPoint.Address.ToString();

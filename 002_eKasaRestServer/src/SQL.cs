@@ -1,6 +1,6 @@
 namespace eKasaRestServer 
 {
-    class SQL
+    partial class SQL
     {
         public static string CreateDatabaseScript()
         {
@@ -35,7 +35,8 @@ namespace eKasaRestServer
 	                        "	'uid'	TEXT NOT NULL,\r\n" +
 	                        "	'state'	TEXT NOT NULL,\r\n" +
 	                        "	'print'	TEXT NOT NULL,\r\n" +
-                            "   'blockid'	TEXT NOT NULL\r\n" +
+                            "   'blockid'	TEXT NOT NULL,\r\n" +
+                            "   'attempt'	INTEGER NOT NULL DEFAULT 0\r\n" +
                             ");\r\n" +
                             "CREATE TABLE IF NOT EXISTS 'items' (\r\n" +
 	                        "	'id'	INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT UNIQUE,\r\n" +

@@ -311,10 +311,7 @@ namespace PrireTia
 
             while (m != null)
             {
-                PrireTiaSendRequest sendData = new PrireTiaSendRequest { DataXml = m.Request, Print = request.Print };
-                // The stored stamp and print parameters are passed in so the resend updates the
-                // original message chain and does not create a new stamp.
-                PrireTiaSendResult tmpRes = sendAndLogData(sendData, new ChduStoredData { MessageStamp = m.Stamp, PrintParams = Print.PrintParamsStore.FromXml(m.PrintMessage) }, true, request.FsServiceTimeout);
+                PrireTiaSendResult tmpRes = SendUnsend(request, m);
                 ret.Add(tmpRes);
 
                 // Code 1006 returns at once and leaves LockCHDU untouched. Any other error stops
@@ -334,6 +331,23 @@ namespace PrireTia
 
             ChduDriver.LockCHDU = false;
             return ret.ToArray();
+        }
+
+        /// <summary>
+        /// Resends the one stored failed message that starts at blockId. Messages are expected
+        /// newest first, as the fail chain links them.
+        /// </summary>
+        public PrireTiaSendResult SendUnsend(PrireTiaSendUnsendRequest request, long blockId)
+        {
+            return SendUnsend(request, ChduDriver.ReadMessage(blockId));
+        }
+
+        private PrireTiaSendResult SendUnsend(PrireTiaSendUnsendRequest request, ChduMessage m)
+        {
+            PrireTiaSendRequest sendData = new PrireTiaSendRequest { DataXml = m.Request, Print = request.Print };
+            // The stored stamp and print parameters are passed in so the resend updates the
+            // original message chain and does not create a new stamp.
+            return sendAndLogData(sendData, new ChduStoredData { MessageStamp = m.Stamp, PrintParams = Print.PrintParamsStore.FromXml(m.PrintMessage) }, true, request.FsServiceTimeout);
         }
 
         public PrireTiaPrintResult PrintCopy(long blockID)
