@@ -55,11 +55,95 @@ namespace eKasaRestServer
             new PrireTiaDriver().Init(true, true);
             PrireTia.PrireTia.ChduDriver.StopDevice();
 
+            if (sql.Get("InitSetup")[1].Equals("true"))
+            {
+                FirstRun(sql);
+            }
+
             new Thread(Program.RestAPI) { IsBackground = true, Name = "RestAPI" }.Start();
             new Thread(FileWatcher.Run) { IsBackground = true, Name = "FileWatcher" }.Start();
 
             labelStatus.Text = "Server beží na porte " + Program.PORT + " (" + getIP() + ")";
             Show();
+        }
+
+        /// <summary>
+        /// Prvé spustenie: inicializácia nového CHDU a nahratie identifikačných a autentifikačných
+        /// údajov zo súborov, ktoré vyberie používateľ. InitSetup sa vypne, keď sú oba nahraté.
+        /// </summary>
+        private void FirstRun(SQLDriver sql)
+        {
+            PrireTiaDriver driver = new PrireTiaDriver();
+            driver.Init(true, true);
+            driver.InitializeChdu();
+
+            if (sql.Get("IUInitSetup")[1].Equals("true"))
+            {
+                LoadIdentificationData(driver);
+            }
+
+            if (sql.Get("AUInitSetup")[1].Equals("true"))
+            {
+                LoadAuthificationData(driver, sql);
+            }
+
+            if (sql.Get("IUInitSetup")[1].Equals("false") && sql.Get("AUInitSetup")[1].Equals("false"))
+            {
+                sql.Update("InitSetup", null, "false");
+            }
+        }
+
+        private void LoadIdentificationData(PrireTiaDriver driver)
+        {
+            string file = PickFile("Identifikačné údaje");
+            if (file != null)
+            {
+                driver.Init(true, true);
+                driver.SetIdentificationData(file);
+            }
+        }
+
+        /// <summary>
+        /// The password is saved as DriverPass before the driver starts, so the driver reads the
+        /// stored key store with it.
+        /// </summary>
+        private void LoadAuthificationData(PrireTiaDriver driver, SQLDriver sql)
+        {
+            string file = PickFile("Autentifikačné údaje");
+            string password = file == null ? null : AskPassword();
+            if (password != null)
+            {
+                sql.Update("DriverPass", password, null);
+                driver.Init(true, true);
+                driver.SetAuthificationDataFromFile(file, password);
+            }
+        }
+
+        private string PickFile(string title)
+        {
+            using (OpenFileDialog dialog = new OpenFileDialog { Title = title, Filter = "XML súbory (*.xml)|*.xml|Všetky súbory (*.*)|*.*" })
+            {
+                return dialog.ShowDialog() == DialogResult.OK ? dialog.FileName : null;
+            }
+        }
+
+        private string AskPassword()
+        {
+            using (Form form = new Form())
+            {
+                Label label = new Label { Text = "Heslo k autentifikačným údajom:", Location = new Point(12, 12), AutoSize = true };
+                TextBox textBox = new TextBox { Location = new Point(12, 32), Size = new Size(276, 20), UseSystemPasswordChar = true };
+                Button buttonOK = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(213, 62) };
+                form.Controls.AddRange(new Control[] { label, textBox, buttonOK });
+                form.AcceptButton = buttonOK;
+                form.ClientSize = new Size(300, 95);
+                form.FormBorderStyle = FormBorderStyle.FixedDialog;
+                form.MaximizeBox = false;
+                form.MinimizeBox = false;
+                form.StartPosition = FormStartPosition.CenterScreen;
+                form.Text = "Autentifikačné údaje";
+                return form.ShowDialog() == DialogResult.OK ? textBox.Text : null;
+            }
         }
 
         /// <summary>

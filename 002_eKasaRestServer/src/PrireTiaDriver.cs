@@ -741,6 +741,37 @@ namespace eKasaRestServer
         }
 
         /// <summary>
+        /// A new CHDU holds no valid StartCHDU message, which every send needs: it is written here,
+        /// keyed to the device's serial number and its next block.
+        /// </summary>
+        public void InitializeChdu()
+        {
+            ChduDriver chdu = PrireTia.PrireTia.ChduDriver;
+            try
+            {
+                chdu.GetStatus(CHDUCheckOptions.Hardware, DateTime.Now);
+            }
+            catch (PrireTiaException ex) when (ex.ErrorCode == PrireTiaExceptionCode.BadInitializationChdu)
+            {
+                try
+                {
+                    chdu.WriteBytes(EMessageType.StartCHDU, InitializationDriverData.Create(chdu.GetSerialNumber(), chdu.GetUsedBlockCount()).GetBytes(), false);
+                }
+                catch (Exception e)
+                {
+                    new ProgramLog(e.Message, e.Source, e.StackTrace, LogType.ErrorLog);
+                    MessageBox.Show(e.Message, "Inicializácia CHDU", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
+            }
+            catch (PrireTiaException)
+            {
+                // Missing identity or auth data is expected before they are loaded.
+            }
+
+            chdu.StopDevice();
+        }
+
+        /// <summary>
         /// A warning counts as failure here, unlike in Init. Only full success clears IUInitSetup,
         /// which lets Init report errors again.
         /// </summary>

@@ -335,7 +335,14 @@ namespace PrireTia.CHDU
 
         private void CheckLastBlock()
         {
-            ChduBlockIndex blockIndex = ReadBlockIndex(GetUsedBlockCount() - 1);
+            // An empty device has no last block to check.
+            long lastBlock = GetUsedBlockCount() - 1;
+            if (lastBlock < 0)
+            {
+                return;
+            }
+
+            ChduBlockIndex blockIndex = ReadBlockIndex(lastBlock);
 
             if (!blockIndex.IsStampMessage)
             {

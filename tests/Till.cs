@@ -1,0 +1,53 @@
+using System;
+using System.IO;
+using eKasaRestServer;
+using PrireTia;
+
+namespace Tests
+{
+    /// <summary>
+    /// A new CHDU taken through the program's first run: CHDU initialisation, then the identity
+    /// and auth files of a cash register issued for the test.
+    /// </summary>
+    class Till : IDisposable
+    {
+        public readonly ChduStandIn Chdu = new ChduStandIn();
+        public readonly string Files = TestFiles.Issue();
+        public readonly SQLDriver Sql = new SQLDriver();
+
+        public Till(bool loadAuthData = true)
+        {
+            MessageBoxes.Watch();
+            Sql.Update("IUInitSetup", null, "true");
+            Sql.Update("AUInitSetup", null, "true");
+            Sql.Update("DriverPass", TestFiles.Password, null);
+
+            PrireTiaDriver driver = new PrireTiaDriver();
+            driver.Init(false, true);
+            driver.InitializeChdu();
+            driver.Init(false, true);
+            driver.SetIdentificationData(Path.Combine(Files, "identity.xml"));
+            if (loadAuthData)
+            {
+                driver.Init(false, true);
+                driver.SetAuthificationDataFromFile(Path.Combine(Files, "authdata.xml"), TestFiles.Password);
+            }
+        }
+
+        /// <summary>
+        /// A started driver, as each job of the program starts it.
+        /// </summary>
+        public PrireTiaDriver Driver()
+        {
+            PrireTiaDriver driver = new PrireTiaDriver();
+            driver.Init(false, false);
+            return driver;
+        }
+
+        public void Dispose()
+        {
+            PrireTia.PrireTia.ChduDriver.StopDevice();
+            Chdu.Dispose();
+        }
+    }
+}
