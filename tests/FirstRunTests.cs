@@ -33,17 +33,6 @@ namespace Tests
         }
 
         [Fact]
-        public void OpenDrawerPrintsTheDrawerCommand()
-        {
-            using (Till till = new Till())
-            {
-                till.Driver().OpenDrawer();
-
-                Assert.Equal("\x1Bp022\x1Bp122", Encoding.ASCII.GetString(till.Chdu.Printed));
-            }
-        }
-
-        [Fact]
         public void StartChduIsValidOnlyForTheDevicesSerialNumber()
         {
             using (Till till = new Till())

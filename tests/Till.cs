@@ -21,6 +21,10 @@ namespace Tests
             Sql.Update("IUInitSetup", null, "true");
             Sql.Update("AUInitSetup", null, "true");
             Sql.Update("DriverPass", TestFiles.Password, null);
+            // The unsent queue belongs to the device it was written on.
+            string[,] queue = Sql.GetAllUnsentReceipts();
+            for (int i = 0; i < queue.GetLength(0); i++)
+                Sql.DeleteUnsendReceipt(queue[i, 0]);
 
             PrireTiaDriver driver = new PrireTiaDriver();
             driver.Init(false, true);

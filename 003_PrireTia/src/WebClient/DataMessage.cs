@@ -630,14 +630,12 @@ namespace PrireTia.WebClient
 									locationOther = reader.Value;
 									break;
 								case "PKP":
-									// When the reader is already on an element, MoveToContent does
-									// not move, so Value here is the element's own value, which is
-									// empty, and not its text.
-									reader.MoveToContent();
+									// Read advances onto the text child, as for Other.
+									reader.Read();
 		                            pkp = reader.Value;
 		                            break;
 								case "OKP":
-									reader.MoveToContent();
+									reader.Read();
 		                            okp = reader.Value;
 		                            break;
 	                            default:

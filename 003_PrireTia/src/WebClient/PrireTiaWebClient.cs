@@ -132,6 +132,8 @@ namespace PrireTia.WebClient
                 string url = MessageConstants.EKASA_URL;
                 if (mode == PrireTiaWebClientSendMode.Test)
                    url = MessageConstants.EKASA_URL_TEST;
+                // The environment variable EKASA_URL points the client at another service.
+                url = Environment.GetEnvironmentVariable("EKASA_URL") ?? url;
 
                 EKasaSoapResponse soapResponse = sendSoapData(url, xmldata, timeout);
 
