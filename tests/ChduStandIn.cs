@@ -45,8 +45,8 @@ namespace Tests
                 socat.Kill();
                 socat.WaitForExit();
             }
-            for (int i = 0; i < 100 && File.Exists(Pty); i++)
-                Thread.Sleep(50);
+            // A killed socat leaves its link behind.
+            File.Delete(Pty);
         }
 
         public void Dispose()
