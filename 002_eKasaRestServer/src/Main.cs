@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Drawing;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -129,10 +130,18 @@ namespace eKasaRestServer
 
         private string AskPassword()
         {
+            return AskText("Autentifikačné údaje", "Heslo k autentifikačným údajom:", true);
+        }
+
+        /// <summary>
+        /// A small modal prompt; null when it is closed without OK.
+        /// </summary>
+        private string AskText(string title, string prompt, bool password)
+        {
             using (Form form = new Form())
             {
-                Label label = new Label { Text = "Heslo k autentifikačným údajom:", Location = new Point(12, 12), AutoSize = true };
-                TextBox textBox = new TextBox { Location = new Point(12, 32), Size = new Size(276, 20), UseSystemPasswordChar = true };
+                Label label = new Label { Text = prompt, Location = new Point(12, 12), AutoSize = true };
+                TextBox textBox = new TextBox { Location = new Point(12, 32), Size = new Size(276, 20), UseSystemPasswordChar = password };
                 Button buttonOK = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(213, 62) };
                 form.Controls.AddRange(new Control[] { label, textBox, buttonOK });
                 form.AcceptButton = buttonOK;
@@ -141,9 +150,42 @@ namespace eKasaRestServer
                 form.MaximizeBox = false;
                 form.MinimizeBox = false;
                 form.StartPosition = FormStartPosition.CenterScreen;
-                form.Text = "Autentifikačné údaje";
+                form.Text = title;
                 return form.ShowDialog() == DialogResult.OK ? textBox.Text : null;
             }
+        }
+
+        /// <summary>
+        /// Asks for an amount and registers it as a deposit (VK) or withdrawal (VY) receipt.
+        /// </summary>
+        private void CashMovement(string title, Func<XmlHandler, string, string> create)
+        {
+            string text = AskText(title, "Suma v EUR:", false);
+            double amount;
+            if (text == null)
+            {
+                return;
+            }
+            if (!double.TryParse(text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out amount) || amount <= 0)
+            {
+                MessageBox.Show("Neplatná suma", title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+
+            PrireTiaDriver driver = new PrireTiaDriver();
+            driver.Init(true, false);
+            driver.setXML(create(new XmlHandler(), XmlHandler.formatDouble(amount)));
+            if (driver.Execute())
+            {
+                MessageBox.Show(title + " " + XmlHandler.formatDouble(amount) + " EUR bol zaevidovaný", title, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            }
+        }
+
+        private void OpenDrawer_Click(object sender, EventArgs e)
+        {
+            PrireTiaDriver driver = new PrireTiaDriver();
+            driver.Init(true, false);
+            driver.OpenDrawer();
         }
 
         /// <summary>
@@ -157,6 +199,11 @@ namespace eKasaRestServer
         private void BuildMenu(ToolStripItemCollection items)
         {
             items.Add("Zobraziť", null, (s, e) => { Show(); Activate(); });
+            items.Add(new ToolStripSeparator());
+            items.Add("Doklady", null, (s, e) => { using (Receipts receipts = new Receipts("")) receipts.ShowDialog(this); });
+            items.Add("Vklad", null, (s, e) => CashMovement("Vklad", (handler, amount) => handler.CreateVklad(amount)));
+            items.Add("Výber", null, (s, e) => CashMovement("Výber", (handler, amount) => handler.CreateVyber(amount)));
+            items.Add("Otvoriť zásuvku", null, OpenDrawer_Click);
             items.Add(new ToolStripSeparator());
             items.Add("Koniec", null, Exit_Click);
         }

@@ -215,7 +215,7 @@ namespace eKasaRestServer
             Controls.Add(dateTimePicker);
             Icon = (Icon)resources.GetObject("$this.Icon");
             Name = "Receipts";
-            StartPosition = FormStartPosition.CenterParent;
+            StartPosition = FormStartPosition.CenterScreen;
             Text = "EvleVex | Doklady";
             Load += new EventHandler(Receipts_Load);
             ((ISupportInitialize)dataGridView).EndInit();
