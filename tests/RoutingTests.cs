@@ -10,10 +10,10 @@ namespace Tests
         public void GetOnReceiptsIsRoutedToTheResource()
         {
             typeof(eKasaRestServer.Resource).ToString();
-            using (RestServer server = new RestServer { Host = "127.0.0.1", Port = "18080" })
+            using (RestServer server = new RestServer { Host = "127.0.0.1", Port = eKasaRestServer.Program.PORT.ToString() })
             {
                 server.Start();
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:18080/ekasa/v1/receipts");
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + eKasaRestServer.Program.PORT + "/ekasa/v1/receipts");
 
                 WebException ex = Assert.Throws<WebException>(() => request.GetResponse());
                 HttpWebResponse response = (HttpWebResponse)ex.Response;

@@ -15,7 +15,7 @@ namespace Tests
     {
         public const int ServicePort = 18090;
         public readonly Till Till = new Till();
-        readonly RestServer server = new RestServer { Host = "127.0.0.1", Port = "18080" };
+        readonly RestServer server = new RestServer { Host = eKasaRestServer.Program.HOST, Port = eKasaRestServer.Program.PORT.ToString() };
         Process service;
 
         public Shop()
@@ -62,17 +62,21 @@ namespace Tests
         }
 
         /// <summary>
-        /// Posts to the program's REST server; returns the status code and the body.
+        /// Posts to the program's REST server (a GET when body is null); returns the status code
+        /// and the body.
         /// </summary>
         public Tuple<int, string> Post(string path, string body)
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:18080" + path);
-            request.Method = "POST";
-            request.ContentType = "application/xml; charset=utf-8";
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + eKasaRestServer.Program.PORT + path);
             request.Timeout = 60000;
-            byte[] bytes = Encoding.UTF8.GetBytes(body);
-            using (Stream stream = request.GetRequestStream())
-                stream.Write(bytes, 0, bytes.Length);
+            if (body != null)
+            {
+                request.Method = "POST";
+                request.ContentType = "application/xml; charset=utf-8";
+                byte[] bytes = Encoding.UTF8.GetBytes(body);
+                using (Stream stream = request.GetRequestStream())
+                    stream.Write(bytes, 0, bytes.Length);
+            }
 
             HttpWebResponse response;
             try

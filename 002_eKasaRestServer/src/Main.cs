@@ -27,6 +27,8 @@ namespace eKasaRestServer
         /// </summary>
         private bool exiting;
 
+        private Thread watcher;
+
         public Main()
         {
             InitializeComponent();
@@ -62,7 +64,7 @@ namespace eKasaRestServer
             }
 
             new Thread(Program.RestAPI) { IsBackground = true, Name = "RestAPI" }.Start();
-            new Thread(FileWatcher.Run) { IsBackground = true, Name = "FileWatcher" }.Start();
+            RestartWatcher();
 
             labelStatus.Text = "Server beží na porte " + Program.PORT + " (" + getIP() + ")";
             Show();
@@ -186,6 +188,21 @@ namespace eKasaRestServer
             PrireTiaDriver driver = new PrireTiaDriver();
             driver.Init(true, false);
             driver.OpenDrawer();
+        }
+
+        /// <summary>
+        /// Starts the Pohoda file watcher anew, so that it reads the current settings.
+        /// </summary>
+        private void RestartWatcher()
+        {
+            if (watcher != null)
+            {
+                FileWatcher.stopWatcher = true;
+                watcher.Join();
+            }
+            FileWatcher.stopWatcher = false;
+            watcher = new Thread(FileWatcher.Run) { IsBackground = true, Name = "FileWatcher" };
+            watcher.Start();
         }
 
         /// <summary>
