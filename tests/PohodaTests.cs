@@ -10,31 +10,6 @@ namespace Tests
     public class PohodaTests
     {
         /// <summary>
-        /// Sets settings for one test; Dispose puts the earlier values back.
-        /// </summary>
-        class Settings : IDisposable
-        {
-            readonly SQLDriver sql;
-            readonly System.Collections.Generic.List<Tuple<string, string[]>> saved = new System.Collections.Generic.List<Tuple<string, string[]>>();
-
-            public Settings(SQLDriver sql, params string[] nameValueEnabled)
-            {
-                this.sql = sql;
-                for (int i = 0; i < nameValueEnabled.Length; i += 3)
-                {
-                    saved.Add(Tuple.Create(nameValueEnabled[i], sql.Get(nameValueEnabled[i])));
-                    sql.Update(nameValueEnabled[i], nameValueEnabled[i + 1], nameValueEnabled[i + 2]);
-                }
-            }
-
-            public void Dispose()
-            {
-                foreach (var setting in saved)
-                    sql.Update(setting.Item1, setting.Item2[0], setting.Item2[1]);
-            }
-        }
-
-        /// <summary>
         /// Pohoda writes its request file complete: here it appears at once, as a hard link.
         /// </summary>
         static string Exchange(string folder, string xml)
@@ -55,7 +30,7 @@ namespace Tests
             using (Shop shop = new Shop())
             {
                 string folder = TestFiles.NewFolder();
-                using (new Settings(shop.Till.Sql, "EnablePohoda", null, "true", "PohodaIn", folder + "/in.xml", null, "PohodaOut", folder + "/out.xml", null))
+                using (new TestSettings(shop.Till.Sql, "EnablePohoda", null, "true", "PohodaIn", folder + "/in.xml", null, "PohodaOut", folder + "/out.xml", null))
                 {
                     FileWatcher.stopWatcher = false;
                     Thread watcher = new Thread(FileWatcher.Run);
@@ -94,7 +69,7 @@ namespace Tests
             {
                 string folder = TestFiles.NewFolder();
                 File.WriteAllText(folder + "/get.xml", "<doklady/>");
-                using (new Settings(shop.Till.Sql, "EnableTerminal", null, "true", "TerminalDelete", null, "true", "TerminalGET", folder + "/get.xml", null, "TerminalPOST", folder + "/post.xml", null))
+                using (new TestSettings(shop.Till.Sql, "EnableTerminal", null, "true", "TerminalDelete", null, "true", "TerminalGET", folder + "/get.xml", null, "TerminalPOST", folder + "/post.xml", null))
                 {
                     Assert.Equal(201, shop.Post("/terminal/post/receipts", "<doklad/>").Item1);
                     Assert.Equal("<doklad/>", File.ReadAllText(folder + "/post.xml"));
@@ -102,7 +77,7 @@ namespace Tests
                     Assert.False(File.Exists(folder + "/get.xml"));
                 }
 
-                using (new Settings(shop.Till.Sql, "EnableTerminal", null, "false"))
+                using (new TestSettings(shop.Till.Sql, "EnableTerminal", null, "false"))
                 {
                     Assert.Equal(405, shop.Post("/terminal/get/receipts", null).Item1);
                     Assert.Equal(405, shop.Post("/terminal/post/receipts", "<doklad/>").Item1);
@@ -110,10 +85,10 @@ namespace Tests
             }
         }
 
-        static Settings PohodaSettings(Shop shop, string path, string user)
+        static TestSettings PohodaSettings(Shop shop, string path, string user)
         {
             Environment.SetEnvironmentVariable("PATH", AppDomain.CurrentDomain.BaseDirectory + ":" + Path.Combine(TestFiles.RepoRoot, "stubs/explorer") + ":" + Environment.GetEnvironmentVariable("PATH"));
-            return new Settings(shop.Till.Sql, "EnableVydajka", null, "true", "EnableStore", null, "true", "VydajkaAuto", null, "true",
+            return new TestSettings(shop.Till.Sql, "EnableVydajka", null, "true", "EnableStore", null, "true", "VydajkaAuto", null, "true",
                                 "PohodaPath", path, null, "PohodaUser", user, null, "PohodaPass", "admin", null);
         }
 
@@ -160,7 +135,7 @@ namespace Tests
                     Assert.Equal(401, shop.Post("/terminal/get/stock/1", null).Item1);
 
                 using (PohodaSettings(shop, "Pohoda.exe", "Admin"))
-                using (new Settings(shop.Till.Sql, "VydajkaAuto", null, "false"))
+                using (new TestSettings(shop.Till.Sql, "VydajkaAuto", null, "false"))
                 {
                     var response = shop.Post("/terminal/export/receipts", Shop.Receipt());
                     Assert.Equal(201, response.Item1);

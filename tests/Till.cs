@@ -21,6 +21,9 @@ namespace Tests
             Sql.Update("IUInitSetup", null, "true");
             Sql.Update("AUInitSetup", null, "true");
             Sql.Update("DriverPass", TestFiles.Password, null);
+            // Receipts go straight to the driver unless a test turns these on.
+            Sql.Update("EnableNexo", null, "false");
+            Sql.Update("EnablePohoda", null, "false");
             // The unsent queue belongs to the device it was written on.
             string[,] queue = Sql.GetAllUnsentReceipts();
             for (int i = 0; i < queue.GetLength(0); i++)
