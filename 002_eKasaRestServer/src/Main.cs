@@ -21,6 +21,12 @@ namespace eKasaRestServer
         private ContextMenuStrip contextMenuStrip;
         private MenuStrip menuStrip;
         private Label labelStatus;
+        private Label labelRequest;
+        private Label labelPrinter;
+        private Label labelInternet;
+        private System.Windows.Forms.Timer statusTimer;
+        private System.Threading.Timer internetTimer;
+        private volatile bool internet;
 
         /// <summary>
         /// Set by "Koniec"; closing the window otherwise only hides it to the tray.
@@ -28,6 +34,8 @@ namespace eKasaRestServer
         private bool exiting;
 
         private Thread watcher;
+
+        private Thread server;
 
         public Main()
         {
@@ -63,10 +71,12 @@ namespace eKasaRestServer
                 FirstRun(sql);
             }
 
-            new Thread(Program.RestAPI) { IsBackground = true, Name = "RestAPI" }.Start();
+            StartServer();
             RestartWatcher();
 
             labelStatus.Text = "Server beží na porte " + Program.PORT + " (" + getIP() + ")";
+            internetTimer = new System.Threading.Timer(state => internet = PrireTiaDriver.CheckForInternetConnection(), null, 0, 60000);
+            statusTimer.Start();
             Show();
         }
 
@@ -190,6 +200,170 @@ namespace eKasaRestServer
             driver.OpenDrawer();
         }
 
+        private void StartServer()
+        {
+            Program.serverEnabled = true;
+            server = new Thread(Program.RestAPI) { IsBackground = true, Name = "RestAPI" };
+            server.Start();
+        }
+
+        private void RestartServer_Click(object sender, EventArgs e)
+        {
+            Program.serverEnabled = false;
+            server.Join();
+            StartServer();
+            MessageBox.Show("Server bol reštartovaný", "Server", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+
+        private void StatusTimer_Tick(object sender, EventArgs e)
+        {
+            labelRequest.Text = string.IsNullOrEmpty(Resource.datetime) ? "Posledná požiadavka: žiadna"
+                : string.Format("Posledná požiadavka: {0} z {1} – {2} {3}", Resource.datetime, Resource.addr, Resource.statusCode, Resource.statusText);
+            labelPrinter.Text = "Tlačiareň: " + (string.IsNullOrEmpty(Resource.printerStatus) ? "neznámy stav" : Resource.printerStatus);
+            labelInternet.Text = "Internet: " + (internet ? "pripojený" : "nepripojený");
+        }
+
+        private void ShowIdentification_Click(object sender, EventArgs e)
+        {
+            PrireTiaDriver driver = new PrireTiaDriver();
+            driver.Init(true, false);
+            var data = driver.GetIdentificationData();
+            if (data.Count < 15)
+            {
+                MessageBox.Show("Identifikačné údaje nie sú nahraté", "Identifikačné údaje", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+
+            MessageBox.Show(string.Format("{0}\n{1} {2}/{3}, {4} {5}, {6}\nDIČ: {7}\nIČO: {8}\nIČ DPH: {9}\nPlatca DPH: {10}\n\nPrevádzka: {11}\nDKP: {12}\nTyp pokladnice: {13}",
+                data[3], data[7], data[9], data[8], data[10], data[6], data[5], data[0], data[1], data[2], data[13] == "True" ? "áno" : "nie", data[4], data[11], data[12]),
+                "Identifikačné údaje", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+
+        private void ExportMessages_Click(object sender, EventArgs e)
+        {
+            // The messages are also split into the folders Odoslané and Neodoslané beside the file.
+            using (SaveFileDialog dialog = new SaveFileDialog { Filter = "Textové súbory (*.txt)|*.txt", FileName = "export_chdu.txt" })
+            {
+                if (dialog.ShowDialog() != DialogResult.OK)
+                {
+                    return;
+                }
+
+                PrireTiaDriver driver = new PrireTiaDriver();
+                driver.Init(true, false);
+                driver.ExportCHDU(dialog.FileName, new PrireTia.CHDU.ChduFilterMessages());
+                driver.SeparateCHDUExport(dialog.FileName, System.IO.Path.GetDirectoryName(dialog.FileName));
+                MessageBox.Show("Export prebehol úspešne", "Export CHDU", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            }
+        }
+
+        private void ExportBlocks_Click(object sender, EventArgs e)
+        {
+            using (SaveFileDialog dialog = new SaveFileDialog { Filter = "CSV súbory (*.csv)|*.csv", FileName = "bloky_chdu.csv" })
+            {
+                if (dialog.ShowDialog() == DialogResult.OK)
+                {
+                    PrireTiaDriver driver = new PrireTiaDriver();
+                    driver.Init(true, false);
+                    driver.ExportCHDU(dialog.FileName, PrireTia.CHDU.EChduSaveOptionsMode.Hex);
+                }
+            }
+        }
+
+        private void Settings_Click(object sender, EventArgs e)
+        {
+            using (SettingsWindow settings = new SettingsWindow())
+            {
+                if (settings.ShowDialog(this) == DialogResult.OK)
+                {
+                    RestartWatcher();
+                    Program.RunOnStartup(new SQLDriver().Get("OnStartup")[1].Equals("true"));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Turns service mode on when the password is the service password.
+        /// </summary>
+        public static bool UnlockService(string password)
+        {
+            if (password != Program.SERVIS_PASS)
+            {
+                return false;
+            }
+
+            new SQLDriver().Update("Servis", null, "true");
+            return true;
+        }
+
+        private void ServiceMode_Click(object sender, EventArgs e)
+        {
+            SQLDriver sql = new SQLDriver();
+            if (sql.Get("Servis")[1].Equals("true"))
+            {
+                sql.Update("Servis", null, "false");
+                MessageBox.Show("Servisný režim bol vypnutý", "Servis", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+
+            string password = AskText("Servis", "Servisné heslo:", true);
+            if (password != null)
+            {
+                bool unlocked = UnlockService(password);
+                MessageBox.Show(unlocked ? "Servisný režim je zapnutý" : "Nesprávne heslo", "Servis", MessageBoxButtons.OK, unlocked ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
+            }
+        }
+
+        private bool ServiceMode()
+        {
+            if (new SQLDriver().Get("Servis")[1].Equals("true"))
+            {
+                return true;
+            }
+
+            MessageBox.Show("Dostupné len v servisnom režime", "Servis", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return false;
+        }
+
+        /// <summary>
+        /// Sends a receipt request of the driver's format from a file, without storing it.
+        /// </summary>
+        private void NDReceipt_Click(object sender, EventArgs e)
+        {
+            string file = ServiceMode() ? PickFile("Doklad na odoslanie") : null;
+            if (file != null)
+            {
+                PrireTiaDriver driver = new PrireTiaDriver();
+                driver.Init(true, false);
+                driver.ExecNDReceipt(System.IO.File.ReadAllText(file));
+            }
+        }
+
+        private void SendUnsentChdu_Click(object sender, EventArgs e)
+        {
+            if (ServiceMode())
+            {
+                PrireTiaDriver driver = new PrireTiaDriver();
+                driver.Init(true, false);
+                driver.SendUnsentCHDU();
+            }
+        }
+
+        private void Update_Click(object sender, EventArgs e)
+        {
+            // The environment variable UPDATE_URL points the check at another server.
+            var info = XmlHandler.GetUpdateInfo(Environment.GetEnvironmentVariable("UPDATE_URL") ?? Program.UPDATE_URL);
+            if (info.Count < 5)
+            {
+                MessageBox.Show("Informácie o aktualizáciách nie sú dostupné", "Aktualizácie", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+
+            MessageBox.Show(string.Format("Nainštalovaná verzia: {0}\nPosledná verzia: {1} ({2})\nDostupná: {3}\nPovinná: {4}\n\n{5}",
+                Application.ProductVersion, info["version"], info["date"], info["available"], info["required"], info["changelog"]),
+                "Aktualizácie", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+
         /// <summary>
         /// Starts the Pohoda file watcher anew, so that it reads the current settings.
         /// </summary>
@@ -221,6 +395,30 @@ namespace eKasaRestServer
             items.Add("Vklad", null, (s, e) => CashMovement("Vklad", (handler, amount) => handler.CreateVklad(amount)));
             items.Add("Výber", null, (s, e) => CashMovement("Výber", (handler, amount) => handler.CreateVyber(amount)));
             items.Add("Otvoriť zásuvku", null, OpenDrawer_Click);
+            items.Add("Neodoslané doklady", null, (s, e) => { using (UnsendReceipts unsent = new UnsendReceipts()) unsent.ShowDialog(this); });
+            items.Add(new ToolStripSeparator());
+
+            ToolStripMenuItem identification = new ToolStripMenuItem("Identifikačné údaje");
+            identification.DropDownItems.Add("Zobraziť", null, ShowIdentification_Click);
+            identification.DropDownItems.Add("Nahrať identifikačné údaje", null, (s, e) => LoadIdentificationData(new PrireTiaDriver()));
+            identification.DropDownItems.Add("Nahrať autentifikačné údaje", null, (s, e) => LoadAuthificationData(new PrireTiaDriver(), new SQLDriver()));
+            items.Add(identification);
+
+            ToolStripMenuItem export = new ToolStripMenuItem("Export");
+            export.DropDownItems.Add("Export databázy", null, (s, e) => { using (ExportDB exportDB = new ExportDB()) exportDB.ShowDialog(this); });
+            export.DropDownItems.Add("Export správ CHDU", null, ExportMessages_Click);
+            export.DropDownItems.Add("Export blokov CHDU", null, ExportBlocks_Click);
+            items.Add(export);
+
+            ToolStripMenuItem service = new ToolStripMenuItem("Servis");
+            service.DropDownItems.Add("Servisný režim", null, ServiceMode_Click);
+            service.DropDownItems.Add("Odoslať doklad (ND)", null, NDReceipt_Click);
+            service.DropDownItems.Add("Odoslať neodoslané doklady z CHDU", null, SendUnsentChdu_Click);
+            items.Add(service);
+
+            items.Add("Nastavenia", null, Settings_Click);
+            items.Add("Reštartovať server", null, RestartServer_Click);
+            items.Add("Aktualizácie", null, Update_Click);
             items.Add(new ToolStripSeparator());
             items.Add("Koniec", null, Exit_Click);
         }
@@ -261,6 +459,10 @@ namespace eKasaRestServer
             contextMenuStrip = new ContextMenuStrip(components);
             menuStrip = new MenuStrip();
             labelStatus = new Label();
+            labelRequest = new Label();
+            labelPrinter = new Label();
+            labelInternet = new Label();
+            statusTimer = new System.Windows.Forms.Timer(components);
             SuspendLayout();
             // 
             // notifyIcon
@@ -279,7 +481,7 @@ namespace eKasaRestServer
             menuStrip.Items.Add(menu);
             menuStrip.Location = new Point(0, 0);
             menuStrip.Name = "menuStrip";
-            menuStrip.Size = new Size(420, 24);
+            menuStrip.Size = new Size(520, 24);
             // 
             // labelStatus
             // 
@@ -288,11 +490,31 @@ namespace eKasaRestServer
             labelStatus.Name = "labelStatus";
             labelStatus.Size = new Size(100, 13);
             // 
+            // labelRequest, labelPrinter, labelInternet
+            // 
+            labelRequest.AutoSize = true;
+            labelRequest.Location = new Point(12, 64);
+            labelRequest.Name = "labelRequest";
+            labelPrinter.AutoSize = true;
+            labelPrinter.Location = new Point(12, 88);
+            labelPrinter.Name = "labelPrinter";
+            labelInternet.AutoSize = true;
+            labelInternet.Location = new Point(12, 112);
+            labelInternet.Name = "labelInternet";
+            // 
+            // statusTimer
+            // 
+            statusTimer.Interval = 1000;
+            statusTimer.Tick += new EventHandler(StatusTimer_Tick);
+            // 
             // Main
             // 
             AutoScaleDimensions = new SizeF(6F, 13F);
             AutoScaleMode = AutoScaleMode.Font;
-            ClientSize = new Size(420, 160);
+            ClientSize = new Size(520, 150);
+            Controls.Add(labelInternet);
+            Controls.Add(labelPrinter);
+            Controls.Add(labelRequest);
             Controls.Add(labelStatus);
             Controls.Add(menuStrip);
             Icon = (Icon)resources.GetObject("$this.Icon");

@@ -1049,11 +1049,11 @@ namespace eKasaRestServer
                             GenExportFile(destinationPath, builder.ToString(), exportData);
                             builder.Clear();
 
-                            // A header like "5.***(12)***DOC_ID=42***DT=" followed by a dd.MM.yyyy
-                            // HH:mm:ss time gives id "12" and receiptNumber "42". A line that does
-                            // not match leaves the date empty, ParseExact throws, and the catch
-                            // ends the split.
-                            Regex regex = new Regex(@"(?<blockIndex>\d*)\.\*\*\*\((?<dataType>\w+)\)\*\*\*DOC_ID=(?<receiptNumber>\d*)\*\*\*DT=(?<date>.*)");
+                            // A header like "#5.***(12)***DT=13.12.2026 10:00:00***DOC_ID = 42", as the
+                            // driver exports it, gives id "12" and receiptNumber "42"; messages that
+                            // are no receipts have no DOC_ID. A line that does not match leaves the
+                            // date empty, ParseExact throws, and the catch ends the split.
+                            Regex regex = new Regex(@"(?<blockIndex>\d*)\.\*\*\*\((?<dataType>\w+)\)\*\*\*DT=(?<date>[^*]*)\*\*\*(DOC_ID = (?<receiptNumber>\d*))?");
                             var match = regex.Match(line);
                             exportData.id = match.Groups["dataType"].Value;
                             exportData.receiptNumber = match.Groups["receiptNumber"].Value;

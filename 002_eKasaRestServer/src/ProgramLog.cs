@@ -199,13 +199,15 @@ namespace eKasaRestServer
 
                 using (WebClient client = new WebClient())
                 {
-                    client.Credentials = new NetworkCredential("FTP_USER", "FTP_PASSWORD");
+                    client.Credentials = new NetworkCredential(Program.FTP_USER, Program.FTP_PASS);
                     char[] exceptionChar = new char[] { ' ', ';', ',', '.' };
                     // Spaces, semicolons, commas and dots in the corporate name each become '-',
                     // so the remote file name is one token. For example "Shop s.r.o." gives
                     // "error-Shop-s-r-o-.log". The whole local error log is sent each time,
                     // replacing the previous upload for that name.
-                    client.UploadFile("ftp://ftp.vendor.example/assets/EvleVex/logs/error-" + exceptionChar.Aggregate(identity.getCorporateBodyFullName(), (p1, p2) => p1.Replace(p2, '-')) + ".log", WebRequestMethods.Ftp.UploadFile, logFilePath);
+                    // The environment variable LOG_FTP_URL points the upload at another server.
+                    string folder = Environment.GetEnvironmentVariable("LOG_FTP_URL") ?? "ftp://ftp.vendor.example/assets/EvleVex/logs/";
+                    client.UploadFile(folder + "error-" + exceptionChar.Aggregate(identity.getCorporateBodyFullName(), (p1, p2) => p1.Replace(p2, '-')) + ".log", WebRequestMethods.Ftp.UploadFile, logFilePath);
                 }
             }
             catch (Exception ex)
