@@ -11,7 +11,7 @@ namespace eKasaRestServer
     public class SettingsWindow : Form
     {
         /// <summary>
-        /// The settings the program reads and only this window writes.
+        /// The settings the program reads and nothing else edits (the first run also sets DriverPass).
         /// </summary>
         public static readonly string[] Names =
         {

@@ -31,11 +31,6 @@ namespace Grapevine.Core.Server
 
         internal bool LogRequests { get; set; }
 
-        public bool IsListening
-        {
-            get { return listener != null && listener.IsListening; }
-        }
-
         public RestServer Start()
         {
             routes = Route.Scan();

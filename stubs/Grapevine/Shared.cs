@@ -6,9 +6,7 @@ namespace Grapevine.Core.Shared
     {
         ALL,
         GET,
-        POST,
-        PUT,
-        DELETE
+        POST
     }
 
     public enum ContentType
@@ -29,7 +27,6 @@ namespace Grapevine.Core.Shared
         NotFound = 404,
         NOT_FOUND = 404,
         MethodNotAllowed = 405,
-        NotAcceptable = 406,
         NOT_ACCEPTABLE = 406,
         FailedDependency = 424,
         InternalServerError = 500,
