@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using eKasaRestServer;
 using PrireTia;
 using PrireTia.CHDU;
+using PrireTia.WebClient;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -30,6 +32,31 @@ namespace Tests
                 Assert.Equal("Testovacia predajňa s.r.o.", company[3]);
                 Assert.Equal(TestFiles.Dkp, company[11]);
             }
+        }
+
+        [Fact]
+        public void IdentityOfANonVatPayerKeepsItsOtherData()
+        {
+            string xml = File.ReadAllText(Path.Combine(TestFiles.Issue(), "identity.xml"));
+
+            IdentityData id = new IdentityData(Regex.Replace(xml, "<eu:IcDph>.*</eu:IcDph>", "<eu:IcDph/>"));
+
+            Assert.Equal("Testovacia predajňa s.r.o.", id.getCorporateBodyFullName());
+        }
+
+        [Fact]
+        public void FirewallRuleIsAddedOnlyOnce()
+        {
+            string state = Path.Combine(TestFiles.NewFolder(), "netsh-state");
+            Environment.SetEnvironmentVariable("NETSH_STATE", state);
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(TestFiles.RepoRoot, "stubs/netsh") + ":" + Environment.GetEnvironmentVariable("PATH"));
+            FirewallPortChecker firewall = new FirewallPortChecker();
+            firewall.setPort(Program.PORT);
+
+            firewall.Run();
+            firewall.Run();
+
+            Assert.Equal(new[] { "rule IxletiaRestService" }, File.ReadAllLines(state));
         }
 
         [Fact]

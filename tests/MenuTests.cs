@@ -72,6 +72,12 @@ namespace Tests
                 Assert.Single(Directory.GetFiles(folder + "/Neodoslané", "*_" + numbers.Item1 + ".xml"));
                 Assert.Single(Directory.GetFiles(folder + "/Odoslané", "*_" + numbers.Item2 + ".xml"));
                 Assert.Contains("<ekasa:RegisterReceiptRequest", File.ReadAllText(Directory.GetFiles(folder + "/Odoslané").Single()));
+
+                // The last message of an export is split off too.
+                string unsent = TestFiles.NewFolder();
+                shop.Till.Driver().ExportCHDU(unsent + "/export.txt", new ChduFilterMessages { MessageType = EMessageType.LoginDocumentFail });
+                driver.SeparateCHDUExport(unsent + "/export.txt", unsent);
+                Assert.Single(Directory.GetFiles(unsent + "/Neodoslané", "*_" + numbers.Item1 + ".xml"));
             }
         }
 

@@ -15,7 +15,9 @@ namespace Tests
         static Process Terminal()
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NexoTerminal.exe");
-            Process terminal = Process.Start(new ProcessStartInfo("mono", exe + " 18091 13.13") { UseShellExecute = false, RedirectStandardOutput = true });
+            ProcessStartInfo start = new ProcessStartInfo("mono", exe + " 18091 13.13") { UseShellExecute = false, RedirectStandardOutput = true };
+            start.EnvironmentVariables["NEXO_AUTH"] = "pokladna1:tajne";
+            Process terminal = Process.Start(start);
             terminal.StandardOutput.ReadLine();
             return terminal;
         }
@@ -29,7 +31,7 @@ namespace Tests
         public void CardPaymentIsPrintedWithTheTerminalsAnswer()
         {
             using (Shop shop = new Shop())
-            using (new TestSettings(shop.Till.Sql, "EnableNexo", null, "true", "NexoUrl", Url, null))
+            using (new TestSettings(shop.Till.Sql, "EnableNexo", null, "true", "NexoUrl", Url, null, "NexoUser", "pokladna1", null, "NexoPass", "tajne", null))
             using (Process terminal = Terminal())
             {
                 try
@@ -53,7 +55,8 @@ namespace Tests
             {
                 string folder = TestFiles.NewFolder();
                 string count = shop.Till.Sql.GetReceiptId("1 = 1 ORDER BY id DESC LIMIT 1");
-                using (new TestSettings(shop.Till.Sql, "EnableNexo", null, "true", "NexoUrl", Url, null, "EnablePohoda", null, "true", "PohodaOut", folder + "/out.xml", null))
+                using (new TestSettings(shop.Till.Sql, "EnableNexo", null, "true", "NexoUrl", Url, null, "NexoUser", "pokladna1", null, "NexoPass", "tajne", null,
+                                        "EnablePohoda", null, "true", "PohodaOut", folder + "/out.xml", null))
                 using (Process terminal = Terminal())
                 {
                     try

@@ -29,7 +29,8 @@ namespace Tests
         {
             using (Shop shop = new Shop())
             {
-                string folder = TestFiles.NewFolder();
+                // The folder's name holds the request file's name.
+                string folder = Directory.CreateDirectory(Path.Combine(TestFiles.NewFolder(), "in.xml.d")).FullName;
                 using (new TestSettings(shop.Till.Sql, "EnablePohoda", null, "true", "PohodaIn", folder + "/in.xml", null, "PohodaOut", folder + "/out.xml", null))
                 {
                     FileWatcher.stopWatcher = false;
@@ -105,8 +106,10 @@ namespace Tests
                 Assert.Contains("state=\"ok\"", File.ReadAllText(response));
                 Assert.Contains("<typ:EAN>8581234567890</typ:EAN>", File.ReadAllText(Program.terminalRequestPath.Replace('\\', '/')));
 
-                Assert.Equal(201, shop.Post("/terminal/export/receipts", Shop.Receipt().Replace("8581234567890", "1111111111111")).Item1);
-                Assert.Contains("Import výdajky: Došlo k chybe pri importe výdajky !\nInfo:\nZásoba s EAN 1111111111111 neexistuje", MessageBoxes.Shown);
+                var failed = shop.Post("/terminal/export/receipts", Shop.Receipt().Replace("8581234567890", "1111111111111"));
+                Assert.Equal(500, failed.Item1);
+                Assert.Contains("<status>ERROR</status>", failed.Item2);
+                Assert.Equal("Došlo k chybe pri importe výdajky !\nInfo:\nZásoba s EAN 1111111111111 neexistuje", Resource.statusText);
             }
         }
 
@@ -120,6 +123,10 @@ namespace Tests
 
                 Assert.Equal(201, response.Item1);
                 Assert.Equal("{\"root\":[{\"ItemNo\":\"8580000000024\",\"Name\":\"Čaj\",\"Unit\":\"ks\",\"Category\":\"Nápoje\",\"CategoryID\":5,\"Prices\":[{\"VatRate\":20,\"SalePriceWithVat\":\"2.10\"}]}]}", response.Item2);
+                // A stock item kept under no storage id gets the next category id.
+                Assert.Contains("\"Name\":\"Voda\",\"Unit\":\"ks\",\"Category\":\"Minerálky\",\"CategoryID\":2,", shop.Post("/terminal/get/stock/3", null).Item2);
+                // A store without stock is answered as an error.
+                Assert.Equal(500, shop.Post("/terminal/get/stock/9", null).Item1);
             }
         }
 

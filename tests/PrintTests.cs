@@ -20,7 +20,7 @@ namespace Tests
 
         const string Receipt = "<ekasa:RegisterReceiptRequest xmlns:ekasa=\"http://financnasprava.sk/ekasa/schema/v2\">" +
                                "<ekasa:ReceiptData Amount=\"6.20\" ReceiptType=\"PD\" ReceiptNumber=\"3\"><ekasa:Items>" +
-                               "<ekasa:Item ItemType=\"K\" Name=\"Káva\" Price=\"7.20\" Quantity=\"1\" VatRate=\"20.00\"/>" +
+                               "<ekasa:Item ItemType=\"K\" Name=\"Káva (20%)\" Price=\"7.20\" Quantity=\"1\" VatRate=\"20.00\"/>" +
                                "<ekasa:Item ItemType=\"Z\" Name=\"Zľava\" Price=\"-1.00\" Quantity=\"1\" VatRate=\"20.00\"/>" +
                                "</ekasa:Items></ekasa:ReceiptData></ekasa:RegisterReceiptRequest>";
 
@@ -48,7 +48,7 @@ namespace Tests
 
             Assert.Contains("DIČ: " + TestFiles.Dic + " IČO: " + TestFiles.Dic.Substring(2) + " DKP: " + TestFiles.Dkp, text);
             Assert.Contains("\x1B\x45\x01OFF-LINE DOKLAD\x1B\x45\x00", text);
-            Assert.Contains("Káva".PadRight(20) + "7.20".PadLeft(8), text);
+            Assert.Contains("Káva (20%)".PadRight(20) + "7.20".PadLeft(8), text);
             Assert.Contains("Zľava".PadRight(20) + "-1.00".PadLeft(8), text);
             Assert.Contains("SPOLU" + "6.20".PadLeft(23), text);
             // The QR code goes to the printer as ESC/POS commands carrying the offline QR text.

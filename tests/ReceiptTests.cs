@@ -83,11 +83,25 @@ namespace Tests
         }
 
         [Fact]
+        public void CorrectedItemIsSentWithItsReferenceReceipt()
+        {
+            using (Shop shop = new Shop())
+            {
+                string receipt = Shop.Receipt().Replace("ItemType=\"K\" Quantity=\"2.000\"", "ItemType=\"O\" ReferenceReceiptId=\"O-7DBCDA8A56EE4F31BCDA8A56EE2F31AC\" Quantity=\"2.000\"");
+
+                Assert.Equal(201, shop.Post("/ekasa/v1/receipts", receipt).Item1);
+                Assert.Contains("Ref. doklad: O-7DBCDA8A56EE4F31BCDA8A56EE2F31AC", shop.Printed);
+            }
+        }
+
+        [Fact]
         public void ConnectionTestAndDrawerAnswer()
         {
             using (Shop shop = new Shop())
             {
-                Assert.Equal(201, shop.Post("/ekasa/v1/connection/test", "x").Item1);
+                var test = shop.Post("/ekasa/v1/connection/test", "x");
+                Assert.Equal(201, test.Item1);
+                Assert.Contains("<data>OK</data>", test.Item2);
 
                 Assert.Equal(201, shop.Post("/ekasa/v1/drawer/open", "x").Item1);
                 Assert.Equal("\x1Bp022\x1Bp122", shop.Printed);
@@ -105,6 +119,11 @@ namespace Tests
 
                 Assert.Equal(500, shop.Post("/ekasa/v1/receipts", receipt).Item1);
                 Assert.Equal(406, shop.Post("/ekasa/v1/receipts", Shop.Receipt("Chlieb #1,ks")).Item1);
+                // A request that failed to parse may come again, mended, with the same Uuid.
+                string mended = Shop.Receipt();
+                Assert.Equal(500, shop.Post("/ekasa/v1/receipts", mended.Replace(" Amount=\"7.00\"", "")).Item1);
+                Assert.Equal(201, shop.Post("/ekasa/v1/receipts", mended).Item1);
+                shop.ClearPrinted();
                 System.IO.File.WriteAllText(shop.Till.Chdu.Print + ".off", "");
                 var response = shop.Post("/ekasa/v1/receipts", Shop.Receipt());
 

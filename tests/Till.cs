@@ -18,6 +18,8 @@ namespace Tests
         public Till(bool loadAuthData = true)
         {
             MessageBoxes.Watch();
+            // As at the program's start, the database is brought up to date.
+            Sql.UpdateDatabase();
             Sql.Update("IUInitSetup", null, "true");
             Sql.Update("AUInitSetup", null, "true");
             Sql.Update("DriverPass", TestFiles.Password, null);

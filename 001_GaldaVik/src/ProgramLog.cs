@@ -82,9 +82,9 @@ namespace GaldaVik
       }
       catch (Exception)
       {
-        // Any failure while building the entry still yields a line for the file, so the append in
-        // the constructor goes ahead.
-        return "\nERROR WHILE WRITING STACK TRACE";
+        // Any failure while building the entry still yields the error data for the file, so the
+        // append in the constructor goes ahead.
+        return String.Format("\nERROR WHILE WRITING STACK TRACE{0} Name: {1}{0} Info: {2}{0} StackTrace:{0} {3}", Environment.NewLine, caption, code, stacktrace);
       }
     }
 

@@ -112,5 +112,10 @@ namespace eKasaRestServer
     {
       return @"INSERT INTO 'environment' ('name','value','enabled') VALUES ('PohodaDbName','','');";
     }
+
+    public static string UpdateNexoLogin()
+    {
+      return @"INSERT INTO 'environment' ('name','value','enabled') VALUES ('NexoUser','user',''), ('NexoPass','pass','');";
+    }
   }
 }

@@ -349,6 +349,21 @@ namespace eKasaRestServer
                     createCmd.CommandText = SQL.UpdatePohodaDbName();
                     createCmd.ExecuteNonQuery();
                 }
+
+                SQLiteCommand checkNexoLogin = db_connection.CreateCommand();
+                checkNexoLogin.CommandText = "SELECT COUNT(*) FROM environment WHERE name='NexoUser'";
+                myreader = checkNexoLogin.ExecuteReader();
+                count = string.Empty;
+                while (myreader.Read())
+                {
+                    count = myreader[0].ToString();
+                }
+                if (count.Equals("0"))
+                {
+                    var createCmd = db_connection.CreateCommand();
+                    createCmd.CommandText = SQL.UpdateNexoLogin();
+                    createCmd.ExecuteNonQuery();
+                }
             }
             catch (Exception e)
             {

@@ -60,9 +60,10 @@ namespace eKasaRestServer
 		{
 			labelSeparator.Visible = true;
 			textBoxSeparator.Visible = true;
-			// Index 0 (CSV) locks the separator box to whatever text it currently holds.
+			// Index 0 (CSV) puts back the comma and locks the separator box.
 			if (comboBoxExt.SelectedIndex == 0)
 			{
+				textBoxSeparator.Text = ",";
 				textBoxSeparator.ReadOnly = true;
 			}
 			else

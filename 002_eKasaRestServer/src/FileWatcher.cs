@@ -57,13 +57,12 @@ namespace eKasaRestServer
                 string[] __PohodaOutContent = __PohodaOutTemp.Replace('\\', '/').Split('/');
                 __PohodaOut = __PohodaOutContent.Last();
 
-                // Replace removes every occurrence of the file name, not just the trailing one, so
-                // a folder name containing it is also altered.
-                string __PohodaInSetupTemp = __PohodaInTemp.Replace(__PohodaInContent.Last(), string.Empty);
+                // Only the trailing file name is cut off, so a folder name containing it stays whole.
+                string __PohodaInSetupTemp = __PohodaInTemp.Substring(0, __PohodaInTemp.Length - __PohodaInContent.Last().Length);
                 // Drops the trailing separator left behind, e.g. "C:/x/" becomes "C:/x".
                 __PohodaInPath = __PohodaInSetupTemp.Remove(__PohodaInSetupTemp.Length - 1, 1);
 
-                string __PohodaOutSetupTemp = __PohodaOutTemp.Replace(__PohodaOutContent.Last(), string.Empty);
+                string __PohodaOutSetupTemp = __PohodaOutTemp.Substring(0, __PohodaOutTemp.Length - __PohodaOutContent.Last().Length);
                 __PohodaOutPath = __PohodaOutSetupTemp.Remove(__PohodaOutSetupTemp.Length - 1, 1);
 
                 using (FileSystemWatcher watcher = new FileSystemWatcher())
@@ -126,7 +125,10 @@ namespace eKasaRestServer
                     // path.
                     if (File.Exists(e.FullPath))
                     {
-                        while (IsFileLocked(new FileInfo(e.FullPath))) ;
+                        // A file deleted meanwhile was taken by the other event's handler.
+                        while (IsFileLocked(new FileInfo(e.FullPath)))
+                            if (!File.Exists(e.FullPath))
+                                return;
 
                         Console.WriteLine($"File: {e.FullPath} {e.ChangeType}");
 

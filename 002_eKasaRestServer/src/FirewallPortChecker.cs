@@ -28,9 +28,9 @@ namespace eKasaRestServer
 
         public bool CheckIfPortIsEnabled()
         {
-            // Searches netsh output for the rule name; it only counts as enabled if that text
-            // appears.
-            string arguments = @"firewall show state verbose=ENABLE";
+            // Lists the advanced firewall rule of that name, as EnablePort adds it; it only counts
+            // as enabled if the name appears in the output.
+            string arguments = @"advfirewall firewall show rule name=IxletiaRestService";
             using (Process process = new Process())
             {
                 process.StartInfo.FileName = "netsh.exe";
@@ -59,9 +59,10 @@ namespace eKasaRestServer
                     {
                         System.Windows.Forms.MessageBox.Show(error.Message, error.GetType().ToString(), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                     }
+
+                    return false;
                 }
 
-                // If Start failed above, reading output here throws because the process never ran.
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
 
@@ -92,8 +93,8 @@ namespace eKasaRestServer
             {
                 // Declining the elevation prompt throws, which ends up in the catch and returns
                 // false.
-                Process proc = Process.Start(startInfo);
-                proc.WaitForExit();
+                using (Process proc = Process.Start(startInfo))
+                    proc.WaitForExit();
             }
             catch (Exception error)
             {

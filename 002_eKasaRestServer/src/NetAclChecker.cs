@@ -42,7 +42,8 @@ namespace eKasaRestServer
 
             try
             {
-                Process.Start(psi).WaitForExit();
+                using (Process process = Process.Start(psi))
+                    process.WaitForExit();
             }
             catch (System.ComponentModel.Win32Exception err)
             {

@@ -14,9 +14,11 @@ namespace eKasaRestServer
             var restClient = new RestClient(data.Url);
 
             var request = new RestRequest(Method.POST);
-            request.AddHeader("Authorization", "Basic " + Base64Encode("user:pass"));
+            SQLDriver sql = new SQLDriver();
+            request.AddHeader("Authorization", "Basic " + Base64Encode(sql.Get("NexoUser")[0] + ":" + sql.Get("NexoPass")[0]));
             request.AddHeader("Content-Type", "application/json; charset=utf-8");
-            request.AddJsonBody(requestPayload);
+            // The payload is already JSON text and goes out as the body unchanged.
+            request.AddParameter("application/json; charset=utf-8", requestPayload, ParameterType.RequestBody);
 
             IRestResponse response = restClient.Execute(request);
 

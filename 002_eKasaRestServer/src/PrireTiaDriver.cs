@@ -1069,6 +1069,8 @@ namespace eKasaRestServer
                         builder.Append(line + Environment.NewLine);
                     }
                 }
+                // The last block has no header after it, so it is written here.
+                GenExportFile(destinationPath, builder.ToString(), exportData);
                 PrireTia.PrireTia.ChduDriver.StopDevice();
             }
             catch (Exception e)
@@ -1090,6 +1092,10 @@ namespace eKasaRestServer
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
                 }
+            }
+            finally
+            {
+                sr.Close();
             }
         }
 

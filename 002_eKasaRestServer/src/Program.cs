@@ -95,6 +95,7 @@ namespace eKasaRestServer
             {
                 key.DeleteValue(Application.ProductName, false);
             }
+            key.Close();
         }
         /// <summary>
         /// The main entry point for the application.

@@ -137,9 +137,9 @@ namespace eKasaRestServer
             catch (Exception ex)
             {
                 PrireTia.PrireTia.ChduDriver.StopDevice();
-                // On failure, only this marker line goes into the file, so the entry text is lost
-                // but the log call still succeeds.
-                return "\nERROR WHILE WRITING STACK TRACE";
+                // On failure, the marker line and the error data go into the file, so the log call
+                // still succeeds.
+                return $"\nERROR WHILE WRITING STACK TRACE{Environment.NewLine} Name: {caption}{Environment.NewLine} Info: {code}{Environment.NewLine} StackTrace:{Environment.NewLine} {stacktrace}";
             }
         }
         private string AppendRequestlLog(string caption, string code, string stacktrace)
@@ -185,7 +185,7 @@ namespace eKasaRestServer
             catch (Exception ex)
             {
                 PrireTia.PrireTia.ChduDriver.StopDevice();
-                return "\nERROR WHILE WRITING REQUEST";
+                return $"\nERROR WHILE WRITING REQUEST{Environment.NewLine} IP: {caption}{Environment.NewLine} Date: {code}{Environment.NewLine} Data{Environment.NewLine} {stacktrace}";
             }
         }
 

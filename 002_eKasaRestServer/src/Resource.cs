@@ -289,12 +289,12 @@ namespace eKasaRestServer
             {
                 RestAPIClient.useResponseToPohoda = false;
                 XmlHandler.CreateHardwareResponseToPohoda(XmlHandler.UuidValue, HttpStatusCode.CREATED.ToInteger());
-                context.Response.SendResponse("<response>\n" +
-                                              "<server>ELIO REST SERVER</server>\n" +
-                                              "<status>ACTIVE</status>\n" +
-                                              "<data>OK</data>\n" +
-                                              "</response>");
             }
+            context.Response.SendResponse("<response>\n" +
+                                          "<server>ELIO REST SERVER</server>\n" +
+                                          "<status>ACTIVE</status>\n" +
+                                          "<data>OK</data>\n" +
+                                          "</response>");
             return context;
         }
 

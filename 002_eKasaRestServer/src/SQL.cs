@@ -89,7 +89,9 @@ namespace eKasaRestServer
                              " (30,'PohodaIco','',''),\r\n" +
                              " (31,'PohodaDbName','',''),\r\n" +
                              " (32,'EnableNexo','','false'),\r\n" +
-                             " (33,'NexoUrl','','');\r\n" +
+                             " (33,'NexoUrl','',''),\r\n" +
+                             " (34,'NexoUser','user',''),\r\n" +
+                             " (35,'NexoPass','pass','');\r\n" +
                             "COMMIT;";
 
 

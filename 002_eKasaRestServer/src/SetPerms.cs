@@ -69,9 +69,10 @@ namespace eKasaRestServer
             try
             {
                 var fsec = File.GetAccessControl(driver.databasePath);
-                // The new rule grants FullControl to the creator-owner SID and is added alongside
-                // existing rules, so an existing Deny rule stays in place.
-                var sid = new SecurityIdentifier(WellKnownSidType.CreatorOwnerSid, null);
+                // The new rule grants FullControl to the local Users group, so every account on the
+                // PC can write the shared database. It is added alongside existing rules, so an
+                // existing Deny rule stays in place.
+                var sid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
                 fsec.AddAccessRule(new FileSystemAccessRule(sid, FileSystemRights.FullControl, AccessControlType.Allow));
                 File.SetAccessControl(driver.databasePath, fsec);
             }

@@ -18,7 +18,7 @@ namespace eKasaRestServer
             "Vystavil", "Zakaznik", "AfterFooter", "DriverPass", "LineLength", "ProtocolID", "OnStartup", "DeveloperMode", "SendErrors",
             "UseReverse", "UseLogo", "EnablePohoda", "PohodaIn", "PohodaOut", "PohodaPath", "PohodaUser", "PohodaPass", "PohodaIco",
             "PohodaDbName", "EnableTerminal", "TerminalGET", "TerminalPOST", "TerminalDelete", "EnableVydajka", "VydajkaAuto",
-            "EnableStore", "EnableNexo", "NexoUrl"
+            "EnableStore", "EnableNexo", "NexoUrl", "NexoUser", "NexoPass"
         };
 
         private IContainer components;

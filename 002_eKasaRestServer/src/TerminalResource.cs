@@ -164,9 +164,11 @@ namespace eKasaRestServer
                         }
 
                         string[] response = XmlHandler.ReadPohodaImportResponse();
+                        // A failed import is answered as an error; the catch below replies first and
+                        // only then shows the message.
                         if (response[0].Equals("error"))
                         {
-                            MessageBox.Show("Došlo k chybe pri importe výdajky !\nInfo:\n" + response[1], "Import výdajky", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            throw new Exception("Došlo k chybe pri importe výdajky !\nInfo:\n" + response[1]);
                         }
 
                         context.Response.StatusCode = HttpStatusCode.Created;
@@ -278,7 +280,7 @@ namespace eKasaRestServer
                         string response = JsonHandler.CreateJsonStore(XmlHandler.ReadStoreExport());
                         if (string.IsNullOrEmpty(response))
                         {
-                            MessageBox.Show("Došlo k chybe pri exporte zásob alebo je export prázdny !", "Export zásob", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            throw new Exception("Došlo k chybe pri exporte zásob alebo je export prázdny !");
                         }
 
                         context.Response.StatusCode = HttpStatusCode.Created;

@@ -164,16 +164,10 @@ namespace eKasaRestServer
                 UuidValue = headerData.Attribute("Uuid") == null ? String.Empty : headerData.Attribute("Uuid").Value;
 
                 // A request counts as a duplicate only when its Uuid is not empty and equals the
-                // last Uuid seen. A request with no Uuid is never rejected here.
+                // last Uuid accepted. A request with no Uuid is never rejected here.
                 if (LatestUUIDValue.Equals(UuidValue) && !String.IsNullOrEmpty(UuidValue))
                 {
                     return false;
-                }
-                else
-                {
-                    // The Uuid is remembered before the rest is parsed. If a later step throws,
-                    // resending the same request is still rejected as a duplicate.
-                    LatestUUIDValue = UuidValue;
                 }
                 name = ns + "ReceiptData";
                 XElement receiptData = xelement.Element(name);
@@ -241,9 +235,9 @@ namespace eKasaRestServer
                     items[index, 3] = double.Parse(items[index, 3], formatProvider).ToString("N0");
                     items[index, 4] = element.Attribute("UnitPrice").Value;
                     items[index, 5] = element.Attribute("Price").Value;
-                    // Only "V" items read ReferenceReceiptId into column 6. For other types,
-                    // column 6 stays unset.
-                    if (element.Attribute("ItemType").Value.Equals("V")) 
+                    // Only "V" and "O" items read ReferenceReceiptId into column 6. For other
+                    // types, column 6 stays unset.
+                    if (element.Attribute("ItemType").Value.Equals("V") || element.Attribute("ItemType").Value.Equals("O"))
                         items[index, 6] = element.Attribute("ReferenceReceiptId") == null ? String.Empty : element.Attribute("ReferenceReceiptId").Value;
                     else if (element.Attribute("ItemType").Value.Equals("Z")) 
                     {
@@ -287,6 +281,9 @@ namespace eKasaRestServer
                     index++;
                 }
                 );
+                // The Uuid is remembered only once the whole request has parsed, so a request that
+                // failed to parse can be sent again with the same Uuid.
+                LatestUUIDValue = UuidValue;
                 return true;
             }
             catch (Exception ex)
@@ -554,8 +551,7 @@ namespace eKasaRestServer
                     vatRate.Value = items[i, 3];
                     XmlAttribute price = xmldoc.CreateAttribute("Price");
                     price.Value = items[i, 5];
-                    // "O" items also get ReferenceReceiptId, but ReadXML fills column 6 only for
-                    // "V" items.
+                    // ReadXML fills column 6 for both "V" and "O" items.
                     if (items[i, 1].Equals("V") || items[i, 1].Equals("O"))
                     {
                         XmlAttribute refReceiptId = xmldoc.CreateAttribute("ReferenceReceiptId");
@@ -1212,8 +1208,9 @@ namespace eKasaRestServer
             Dictionary<string, string> data = new Dictionary<string, string>();
             try
             {
-                var client = new HttpClient();
-                XElement xmlDoc = XElement.Parse(client.GetStringAsync(url).Result);
+                XElement xmlDoc;
+                using (var client = new HttpClient())
+                    xmlDoc = XElement.Parse(client.GetStringAsync(url).Result);
 
                 XName name = "Version";
                 XElement o = xmlDoc.Element(name);
@@ -1846,10 +1843,10 @@ namespace eKasaRestServer
                 attrTyp.Value = typeNS;
                 dataPack.Attributes.Append(attrTyp);
                 XmlAttribute attrFtr = xmldoc.CreateAttribute("xmlns:ftr");
-                attrFtr.Value = typeNS;
+                attrFtr.Value = filterNS;
                 dataPack.Attributes.Append(attrFtr);
                 XmlAttribute attrLStk = xmldoc.CreateAttribute("xmlns:lStk");
-                attrLStk.Value = typeNS;
+                attrLStk.Value = lstockNS;
                 dataPack.Attributes.Append(attrLStk);
                 xmldoc.AppendChild(dataPack);
 
@@ -2023,13 +2020,11 @@ namespace eKasaRestServer
 
                             try
                             {
-                                // Only a null value maps to -1. Text that is not a number throws
-                                // FormatException, which is not caught here and stops the whole
-                                // read.
+                                // An empty or non-numeric id maps to -1.
                                 int id = int.Parse(node.FirstChild.InnerText);
                                 data.CategoryID = id;
                             }
-                            catch (ArgumentNullException)
+                            catch (Exception e) when (e is ArgumentNullException || e is FormatException)
                             {
                                 data.CategoryID = -1;
                             }

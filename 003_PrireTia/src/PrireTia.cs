@@ -79,6 +79,8 @@ namespace PrireTia
             {
                 if (startCHDU)
                 {
+                    // A device started by an earlier Initialize is released before the new one opens.
+                    ChduDriver?.StopDevice();
                     ChduDriver = new ChduDriver(settings.ChduConfigFile);
                     ChduDriver.StartDevice();
                 }
@@ -574,7 +576,7 @@ namespace PrireTia
                 receiptDataClass.Validate(IdentityData);
                 // Retries, paragon receipts and location reports are checked against the current
                 // time. Other receipts are checked against their own issue date.
-                DateTime testDate = ((retry || !string.IsNullOrEmpty(receiptDataClass.paragon) || receiptDataClass.SpravaHlaseniaPolohy) ? DateTime.Now : receiptDataClass.issueDateDT);
+                DateTime testDate = ((retry || receiptDataClass.JeParagon || receiptDataClass.SpravaHlaseniaPolohy) ? DateTime.Now : receiptDataClass.issueDateDT);
                 CHDUState cs = ChduDriver.GetStatus(CHDU.CHDUCheckOptions.All, testDate);
                 ret.WarningCode = cs.WarningCode;
                 ret.WarningMessage = cs.WarningMessage;
@@ -641,7 +643,7 @@ namespace PrireTia
 
                 // Location reports are not included here, but they skip SetReceiptNumber below, so
                 // this date is never used for them.
-                testDate = (retry || !string.IsNullOrEmpty(receiptDataClass.paragon) ? DateTime.Now : receiptDataClass.issueDateDT);
+                testDate = (retry || receiptDataClass.JeParagon ? DateTime.Now : receiptDataClass.issueDateDT);
 
                 if (!receiptDataClass.SpravaHlaseniaPolohy)
                     storedData.MessageStamp.SetReceiptNumber(receiptDataClass.receiptNumber, testDate, !retry);

@@ -11,10 +11,6 @@ namespace PrireTia
             CriticalError = 999
         }
 
-        /// <summary>
-        /// Several values repeat: 4010 to 4013 each name two members, so converting such a number
-        /// back gives one of the two names and a switch on them cannot tell them apart.
-        /// </summary>
         public enum Chdu
         {
             None = 0,
@@ -36,10 +32,10 @@ namespace PrireTia
             InvalidParameter = 4007,
             CTS = 4008,
             NoResponseData = 4009,
-            InvalidStoredMessage = 4010,
-            InvalidExecutionCommand = 4011,
-            ChangedCHDU = 4012,
-            LockCHDU = 4013
+            InvalidStoredMessage = 4014,
+            InvalidExecutionCommand = 4015,
+            ChangedCHDU = 4016,
+            LockCHDU = 4017
         }
         public enum WebClient
         {

@@ -15,10 +15,12 @@ namespace PrireTia
         public const int BadParameter = 4007;
         public const int CtsError = 4008;
         public const int NotInitializeChdu = 4009;
-        public const int BadDataBlock = 4010;
+        public const int BadDataBlock = 4014;
         public const int BadInitializationChdu = 4011;
         public const int NotLoadedIdentificationData = 4012;
         public const int NotLoadedAuthentifiactionData = 4013;
+        public const int ChangedChdu = 4016;
+        public const int LockChdu = 4017;
         public const int IssueDatoBeforLastReceiptDate = 3000;
     }
 }

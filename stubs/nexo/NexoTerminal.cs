@@ -1,5 +1,6 @@
 // Stand-in for the Nexo card payment terminal (REST/JSON, nexo SaleToPOI messages).
 //   mono NexoTerminal.exe PORT [DECLINED_AMOUNT ...]     listens on http://127.0.0.1:PORT/
+// With NEXO_AUTH=user:password set, a request without that Basic login is answered 401.
 // A SaleToPOIRequest with a PaymentRequest is answered with a SaleToPOIResponse: Result
 // "Success" for a normal payment or a refund (negative amount), with the terminal's own
 // transaction id and sequence number, a masked card number, the card application, its AID and an
@@ -23,6 +24,7 @@ namespace NexoTerminal
         static void Main(string[] args)
         {
             decimal[] declined = args.Skip(1).Select(a => decimal.Parse(a, CultureInfo.InvariantCulture)).ToArray();
+            string login = Environment.GetEnvironmentVariable("NEXO_AUTH");
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + args[0] + "/");
             listener.Start();
@@ -34,11 +36,13 @@ namespace NexoTerminal
                 string reply;
                 try
                 {
+                    if (login != null && context.Request.Headers["Authorization"] != "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(login)))
+                        throw new UnauthorizedAccessException("Nesprávne prihlasovacie údaje");
                     reply = Pay(new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd(), declined).ToString();
                 }
                 catch (Exception ex)
                 {
-                    status = 400;
+                    status = ex is UnauthorizedAccessException ? 401 : 400;
                     reply = new JObject(new JProperty("error", ex.Message)).ToString();
                 }
 
@@ -53,11 +57,7 @@ namespace NexoTerminal
 
         static JObject Pay(string body, decimal[] declined)
         {
-            JToken message = JToken.Parse(body);
-            // A client may send the JSON text as a JSON string.
-            if (message.Type == JTokenType.String)
-                message = JToken.Parse((string)message);
-
+            JToken message = JObject.Parse(body);
             JToken request = message["SaleToPOIRequest"];
             JToken payment = request["PaymentRequest"];
             decimal amount = decimal.Parse((string)payment["PaymentTransaction"]["AmountsReq"]["RequestedAmount"], CultureInfo.InvariantCulture);

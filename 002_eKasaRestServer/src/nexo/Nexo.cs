@@ -130,11 +130,11 @@ namespace eKasaRestServer.nexo
             }
         }
         /// <summary>
-        /// Millisecond is only the 0 to 999 part of the current second. ServiceId and TransactionId
-        /// both take it, and all three fields are fixed when the object is built.
+        /// ServiceId and TransactionId both take the time of day to the millisecond (HHmmssfff),
+        /// and all three fields are fixed when the object is built.
         /// </summary>
-        public string ServiceId = DateTime.Now.Millisecond.ToString();
-        public int TransactionId = DateTime.Now.Millisecond;
+        public string ServiceId = DateTime.Now.ToString("HHmmssfff");
+        public int TransactionId = int.Parse(DateTime.Now.ToString("HHmmssfff"));
         /// <summary>
         /// The "s" format gives local time as yyyy-MM-ddTHH:mm:ss with no zone offset.
         /// </summary>

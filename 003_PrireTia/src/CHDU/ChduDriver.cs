@@ -129,6 +129,7 @@ namespace PrireTia.CHDU
             }
             catch (Exception ex)
             {
+                _port.Close();
                 throw new PrireTiaException(PrireTiaExceptionCode.PortOpenFaild, string.Format("Nepodarilo sa pripojiť CHDÚ na port {0} \n{1}", _port.PortName, ex.Message));
             }
         }
@@ -320,7 +321,7 @@ namespace PrireTia.CHDU
         {
             if (LockCHDU)
             {
-                throw new PrireTiaException(PrireTiaExceptionCode.NotLoadedIdentificationData, "CHDU je zablokované");
+                throw new PrireTiaException(PrireTiaExceptionCode.LockChdu, "CHDU je zablokované");
             }
         }
 
@@ -328,7 +329,7 @@ namespace PrireTia.CHDU
         {
             if (StartSerialNumber != GetSerialNumber())
             {
-                throw new PrireTiaException(PrireTiaExceptionCode.NotLoadedAuthentifiactionData, "Bolo vymenené CHDU, alebo CHDU nekomunikuje správne");
+                throw new PrireTiaException(PrireTiaExceptionCode.ChangedChdu, "Bolo vymenené CHDU, alebo CHDU nekomunikuje správne");
             }
         }        
 
@@ -910,7 +911,7 @@ namespace PrireTia.CHDU
             bool stop = false;
             long usedBlockCount = GetUsedBlockCount();
 
-            while (!stop)
+            while (!stop && blockId < usedBlockCount)
             {
                 ChduBlockData blockData = ReadBlock(blockId);
 
@@ -1356,11 +1357,11 @@ namespace PrireTia.CHDU
                     StoredInfo.LastFailBlock = stamp.LastFailBlock;
                     StoredInfo.OldestFailBlock = stamp.OldestFailBlock;
                    
-                    // These three values are read from message.Stamp, not from the local stamp. If
-                    // message.Stamp was null and a stamp was created above, this line throws.
-                    StoredInfo.LastReceiptNumber = message.Stamp.LastReceiptNumber;
-                    StoredInfo.LastReceiptDate = message.Stamp.LastReceiptDate;
-                    StoredInfo.LastOfflineNumber = message.Stamp.LastOfflineNumber;         
+                    // These three values are read from the stamp just written, which is created
+                    // above when the message came without one.
+                    StoredInfo.LastReceiptNumber = stamp.LastReceiptNumber;
+                    StoredInfo.LastReceiptDate = stamp.LastReceiptDate;
+                    StoredInfo.LastOfflineNumber = stamp.LastOfflineNumber;         
                   
                     break;
                 }
@@ -1538,8 +1539,8 @@ namespace PrireTia.CHDU
                                 writer.WriteLine(string.Format("#{0}.***({1})***DT={2:dd.MM.yyyy HH:mm:ss}***{3}",
                                         msg.StartBlockID,
                                         (int)msg.StartBlockIndex.MessageType,
-                                        msg.Stamp.Date,
-                                        msg.Stamp.ReceiptNumber > 0 ? "DOC_ID = " + msg.Stamp.ReceiptNumber : string.Empty));
+                                        msg.Stamp?.Date,
+                                        msg.Stamp?.ReceiptNumber > 0 ? "DOC_ID = " + msg.Stamp.ReceiptNumber : string.Empty));
 
                                 if (msg.RequestData.Count > 0)
                                 {

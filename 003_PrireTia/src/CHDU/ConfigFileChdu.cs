@@ -82,8 +82,8 @@ namespace PrireTia.CHDU
             // Remove %
             if (startsWithPercent) compareText = compareText.Substring(1);
             // This runs after the leading "%" is already removed, so "%%" ends up empty instead of
-            // failing on a one-character string.
-            if (endWithPercent) compareText = compareText.Substring(0, compareText.Length - 1);
+            // failing on a one-character string, and a lone "%" stays empty.
+            if (endWithPercent && compareText.Length > 0) compareText = compareText.Substring(0, compareText.Length - 1);
 
             // Start & End = contains
             if (startsWithPercent && endWithPercent)

@@ -169,7 +169,7 @@ namespace PrireTia.CHDU
                 }
             }
             else
-                LastReceiptNumber = 0;
+                ReceiptNumber = 0;
         }
 
 

@@ -25,8 +25,8 @@ namespace PrireTia.Print
             {
                 // size is passed to GetGraphic as the pixel size of each module, so the image
                 // grows with the module count of the text.
-                var bitmap = qrCode.GetGraphic(size, System.Drawing.Color.Black, System.Drawing.Color.White);
-                bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                using (var bitmap = qrCode.GetGraphic(size, System.Drawing.Color.Black, System.Drawing.Color.White))
+                    bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
                 qrcodeGraphic = Convert.ToBase64String(stream.ToArray());
             }
             return qrcodeGraphic;

@@ -161,8 +161,8 @@ namespace PrireTia.Print
         public static void printQRcode(MemoryStream ms, String qrdata, Encoding encoding, int dotsize)
         {
             // The three command bytes written ahead of the data in the store command count toward
-            // its length, so 300 characters give 303.
-            int storedatalength = qrdata.Length + 3; // 1+n+2
+            // its length, so 300 encoded bytes give 303.
+            int storedatalength = encoding.GetByteCount(qrdata) + 3; // 1+n+2
             // The length goes out low byte first: 303 becomes pL = 47 and pH = 1.
             byte pL = (byte)(storedatalength % 256);
             byte pH = (byte)(storedatalength / 256);

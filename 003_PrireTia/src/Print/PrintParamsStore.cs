@@ -52,8 +52,8 @@ namespace PrireTia.Print
             if (this.ItemParams != null && this.ItemParams.Length > 0)
             {
                 // A mismatch is rejected so parameters are never applied to the wrong items.
-                if (dm.items != null && dm.items.Count != this.ItemParams.Length)
-                    throw new Exception("Datamessage ma iny pocet itemov ako ulozene print params " + dm.items.Count + "<>" + this.ItemParams.Length);
+                if (dm.items == null || dm.items.Count != this.ItemParams.Length)
+                    throw new Exception("Datamessage ma iny pocet itemov ako ulozene print params " + dm.items?.Count + "<>" + this.ItemParams.Length);
 
 
                 for (int i = 0; i != dm.items.Count; i++)

@@ -195,9 +195,8 @@ namespace PrireTia.Print
                 if (startPos == -1)
                     break;
 
-                // Searches from the start of the string, so a "%)" before the current "(%" ends
-                // processing.
-                endPos = result.IndexOf("%)");
+                // Searches from the current "(%", so a literal "%)" before it is not taken as its end.
+                endPos = result.IndexOf("%)", startPos);
 
 
                 if (endPos <= startPos)
@@ -217,7 +216,7 @@ namespace PrireTia.Print
                     pars = key.Substring(pi + 1);
                     key = key.Substring(0, pi);
 
-                    foreach (string param in pars.Split(';'))
+                    foreach (string param in pars.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                     {
                         // Parameters have the form letter, separator, value, e.g. "W=10;A=R"; only
                         // P reads the character right after the letter.
@@ -303,7 +302,8 @@ namespace PrireTia.Print
 
                         using (MemoryStream mortafaker = new MemoryStream())
                         {
-                            qrcode.GetGraphic(3, Color.Black, Color.White).Save(mortafaker, ImageFormat.Png);
+                            using (Bitmap bitmap = qrcode.GetGraphic(3, Color.Black, Color.White))
+                                bitmap.Save(mortafaker, ImageFormat.Png);
                             paramval = "\r\n<center><img data-type=\"qr\" data-dot-size=\"" + dotSize + "\" alt=\"" + paramval
                                      + "\" width=\"" + width +
                                      "\" src=\"data:image/png;base64"

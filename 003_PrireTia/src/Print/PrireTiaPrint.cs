@@ -163,11 +163,11 @@ namespace PrireTia.Print
             if (neplatnyDoklad)
             {
                 // Centers the 17-character marker in the line: with LineLength 40, hodnota is 11,
-                // the left pad brings it to 26 and the right pad to 40.
+                // the left pad brings it to 28 and the right pad to 40.
                 int hodnota = (Definitions.Settings.LineLength - 17) / 2;
                 // This writes into the shared settings, so the text remains from the last invalid
                 // receipt until the next one replaces it.
-                Definitions.Settings.NeplatnyDokladText = " NEPLATNÝ DOKLAD ".PadLeft(hodnota + 15, '-').PadRight(Definitions.Settings.LineLength, '-');
+                Definitions.Settings.NeplatnyDokladText = " NEPLATNÝ DOKLAD ".PadLeft(hodnota + 17, '-').PadRight(Definitions.Settings.LineLength, '-');
             }
 
             if (pd.BeforeHeader != null)

@@ -33,11 +33,10 @@ namespace PrireTia.Tools
                 else
                     xs.Serialize(xw, o);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                // Serialization errors come back as the returned string instead of an exception,
-                // so callers cannot tell XML from an error text by type.
-                return ex.Message;
+                // Serialization errors reach the caller as the exception, never as returned text.
+                throw;
             }
             finally
             {

@@ -425,8 +425,8 @@ namespace PrireTia.WebClient
         {
             get 
             { 
-                // Returns true when icDph is null or empty.
-                return String.IsNullOrEmpty(icDph); 
+                // Returns true when icDph is set.
+                return !String.IsNullOrEmpty(icDph); 
             }
         }
 

@@ -56,6 +56,9 @@ namespace PrireTia.WebClient
                         switch (txtReader.NodeType)
                         {
                             case XmlNodeType.Element:
+                                // An empty element has no text to read; its field stays unset.
+                                if (txtReader.IsEmptyElement)
+                                    break;
                                 switch (txtReader.LocalName)
                                 {
                                     case "OrganizationUnit":

@@ -7,13 +7,13 @@ namespace PrireTia.WebClient
     {
         public static DateTime getDatetimeFromNormalizedString(string time)
         {
-            return DateTime.ParseExact(time, "yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.CurrentCulture);
+            return DateTime.ParseExact(time, "yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture);
         }
 
         public static string getDatetimeAsNormalizedString(DateTime time)
         {
-            string time2 = time.ToString("yyyy-MM-dd'T'HH:mm:sszzz");
-            time2 = time2.Substring(0, 22) + ":00";
+            string time2 = time.ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture);
+            time2 = time2.Substring(0, 22) + ":" + time2.Substring(23);
 
             return time2;
         }
@@ -30,7 +30,7 @@ namespace PrireTia.WebClient
 
         public static string getNormalizedDatetimeAsString(string dttm)
         {
-            return DateTime.ParseExact(dttm,"yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.CurrentCulture).ToString("d.M.yyyy H:mm:ss");
+            return DateTime.ParseExact(dttm,"yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture).ToString("d.M.yyyy H:mm:ss");
         }
 
         public static string getDatetimeAsString(DateTime time)

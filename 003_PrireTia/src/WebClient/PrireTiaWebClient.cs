@@ -101,10 +101,15 @@ namespace PrireTia.WebClient
                             }
                             catch (Exception) { }
                         }
+                        webResponse?.Close();
                     }
                 }
                 else
                     throw new PrireTiaWebClientException(PrireTiaErrorCode.WebClient.OtherBySendingSoap, ex.Message, ex);
+            }
+            finally
+            {
+                xmlresponse?.Close();
             }
             return response;
         }

@@ -125,8 +125,9 @@ namespace PrireTia.WebClient
         }
 
         /// <summary>
-        /// Checks the first ds:Signature against the certificate carried in the response itself;
-        /// any failure, including a missing token or signature, returns false.
+        /// Checks the first ds:Signature against the certificate carried in the response itself and
+        /// that certificate's chain; any failure, including a missing token or signature, returns
+        /// false.
         /// </summary>
         public bool Validate()
         {
@@ -143,8 +144,8 @@ namespace PrireTia.WebClient
                 XmlNodeList nodeList = MyXmlDoc.GetElementsByTagName("ds:Signature");
                 SignedXml signedXml = new SignedXml(MyXmlDoc);
                 signedXml.LoadXml((XmlElement)nodeList[0]);
-                // The true argument checks only the signature value, not the certificate chain.
-                bool isValid = signedXml.CheckSignature(cert, true);
+                // The false argument checks the certificate chain as well as the signature value.
+                bool isValid = signedXml.CheckSignature(cert, false);
                 return isValid;
             }
             catch (Exception ex) 

@@ -36,7 +36,7 @@ namespace PrireTia.WebClient
                 writer.Write(">");
                 isClosed = true;
             }
-            writer.Write(s);
+            writer.Write(s?.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;"));
         }
 
         public void xml(string s) 
