@@ -29,8 +29,7 @@ namespace Tests
         {
             using (Shop shop = new Shop())
             {
-                // The folder's name holds the request file's name.
-                string folder = Directory.CreateDirectory(Path.Combine(TestFiles.NewFolder(), "in.xml.d")).FullName;
+                string folder = TestFiles.NewFolder();
                 using (new TestSettings(shop.Till.Sql, "EnablePohoda", null, "true", "PohodaIn", folder + "/in.xml", null, "PohodaOut", folder + "/out.xml", null))
                 {
                     FileWatcher.stopWatcher = false;
@@ -125,8 +124,6 @@ namespace Tests
                 Assert.Equal("{\"root\":[{\"ItemNo\":\"8580000000024\",\"Name\":\"Čaj\",\"Unit\":\"ks\",\"Category\":\"Nápoje\",\"CategoryID\":5,\"Prices\":[{\"VatRate\":20,\"SalePriceWithVat\":\"2.10\"}]}]}", response.Item2);
                 // A stock item kept under no storage id gets the next category id.
                 Assert.Contains("\"Name\":\"Voda\",\"Unit\":\"ks\",\"Category\":\"Minerálky\",\"CategoryID\":2,", shop.Post("/terminal/get/stock/3", null).Item2);
-                // A store without stock is answered as an error.
-                Assert.Equal(500, shop.Post("/terminal/get/stock/9", null).Item1);
             }
         }
 

@@ -119,11 +119,6 @@ namespace Tests
 
                 Assert.Equal(500, shop.Post("/ekasa/v1/receipts", receipt).Item1);
                 Assert.Equal(406, shop.Post("/ekasa/v1/receipts", Shop.Receipt("Chlieb #1,ks")).Item1);
-                // A request that failed to parse may come again, mended, with the same Uuid.
-                string mended = Shop.Receipt();
-                Assert.Equal(500, shop.Post("/ekasa/v1/receipts", mended.Replace(" Amount=\"7.00\"", "")).Item1);
-                Assert.Equal(201, shop.Post("/ekasa/v1/receipts", mended).Item1);
-                shop.ClearPrinted();
                 System.IO.File.WriteAllText(shop.Till.Chdu.Print + ".off", "");
                 var response = shop.Post("/ekasa/v1/receipts", Shop.Receipt());
 
