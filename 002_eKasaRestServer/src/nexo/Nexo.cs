@@ -158,20 +158,23 @@ namespace eKasaRestServer.nexo
             }
         }
         /// <summary>
-        /// Each read of SaleID or POIID runs a new WMI query. Only the first processor's id is
-        /// used, and the result is an empty string when the query returns none.
+        /// Each read of SaleID or POIID runs a new WMI query, whose searcher and results are
+        /// released at once. Only the first processor's id is used, and the result is an empty
+        /// string when the query returns none.
         /// </summary>
         private string deviceId()
         {
-            System.Management.ManagementObjectSearcher  mbs = new System.Management.ManagementObjectSearcher("Select ProcessorId From Win32_processor");
-            System.Management.ManagementObjectCollection mbsList = mbs.Get();
-            string id = "";
-            foreach (System.Management.ManagementObject mo in mbsList)
+            using (System.Management.ManagementObjectSearcher  mbs = new System.Management.ManagementObjectSearcher("Select ProcessorId From Win32_processor"))
+            using (System.Management.ManagementObjectCollection mbsList = mbs.Get())
             {
-                id = mo["ProcessorId"].ToString();
-                break;
+                string id = "";
+                foreach (System.Management.ManagementObject mo in mbsList)
+                {
+                    id = mo["ProcessorId"].ToString();
+                    break;
+                }
+                return id;
             }
-            return id;
         }
     }
 }
