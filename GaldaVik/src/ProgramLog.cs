@@ -25,7 +25,7 @@ namespace GaldaVik
       CheckLogFiles();
       try
       {
-        System.IO.File.AppendAllText(logFilePath, AppendErrorLog(caption, code, stacktrace));
+        File.AppendAllText(logFilePath, AppendErrorLog(caption, code, stacktrace));
       }
       catch (Exception e)
       {

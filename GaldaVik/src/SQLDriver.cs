@@ -114,11 +114,11 @@ namespace eKasaRestServer
                 SQLiteCommand checkPayStr = db_connection.CreateCommand();
                 checkPayStr.CommandText = "PRAGMA table_info(receipts)";
                 myreader = checkPayStr.ExecuteReader();
-                int value = myreader.GetOrdinal("Name");
+                int nameColumn = myreader.GetOrdinal("Name");
                 bool found = false;
                 while (myreader.Read())
                 {
-                    if (myreader.GetString(value).Equals("paystr"))
+                    if (myreader.GetString(nameColumn).Equals("paystr"))
                     {
                         found = true;
                     }
@@ -135,11 +135,11 @@ namespace eKasaRestServer
                 SQLiteCommand checkChange = db_connection.CreateCommand();
                 checkChange.CommandText = "PRAGMA table_info(receipts)";
                 myreader = checkChange.ExecuteReader();
-                value = myreader.GetOrdinal("Name");
+                nameColumn = myreader.GetOrdinal("Name");
                 found = false;
                 while (myreader.Read())
                 {
-                    if (myreader.GetString(value).Equals("change"))
+                    if (myreader.GetString(nameColumn).Equals("change"))
                     {
                         found = true;
                     }
@@ -166,9 +166,9 @@ namespace eKasaRestServer
                     createCmd.ExecuteNonQuery();
                 }
 
-                SQLiteCommand checkERR = db_connection.CreateCommand();
-                checkERR.CommandText = "SELECT COUNT(*) FROM environment WHERE name='EnableErrors'";
-                myreader = checkERR.ExecuteReader();
+                SQLiteCommand checkEnableErrors = db_connection.CreateCommand();
+                checkEnableErrors.CommandText = "SELECT COUNT(*) FROM environment WHERE name='EnableErrors'";
+                myreader = checkEnableErrors.ExecuteReader();
                 count = string.Empty;
                 while (myreader.Read())
                 {
@@ -181,9 +181,9 @@ namespace eKasaRestServer
                     createCmd.ExecuteNonQuery();
                 }
 
-                SQLiteCommand checkROB = db_connection.CreateCommand();
-                checkROB.CommandText = "SELECT COUNT(*) FROM environment WHERE name='SendErrors'";
-                myreader = checkROB.ExecuteReader();
+                SQLiteCommand checkSendErrors = db_connection.CreateCommand();
+                checkSendErrors.CommandText = "SELECT COUNT(*) FROM environment WHERE name='SendErrors'";
+                myreader = checkSendErrors.ExecuteReader();
                 count = string.Empty;
                 while (myreader.Read())
                 {
@@ -196,9 +196,9 @@ namespace eKasaRestServer
                     createCmd.ExecuteNonQuery();
                 }
 
-                SQLiteCommand checkTermialGet = db_connection.CreateCommand();
-                checkTermialGet.CommandText = "SELECT COUNT(*) FROM environment WHERE name='TerminalGET'";
-                myreader = checkTermialGet.ExecuteReader();
+                SQLiteCommand checkTerminalGet = db_connection.CreateCommand();
+                checkTerminalGet.CommandText = "SELECT COUNT(*) FROM environment WHERE name='TerminalGET'";
+                myreader = checkTerminalGet.ExecuteReader();
                 count = string.Empty;
                 while (myreader.Read())
                 {
@@ -214,14 +214,14 @@ namespace eKasaRestServer
                     createCmd.ExecuteNonQuery();
                 }
 
-                SQLiteCommand checkItemsVouncher = db_connection.CreateCommand();
-                checkItemsVouncher.CommandText = "PRAGMA table_info(items)";
-                myreader = checkItemsVouncher.ExecuteReader();
-                value = myreader.GetOrdinal("Name");
+                SQLiteCommand checkItemsVoucher = db_connection.CreateCommand();
+                checkItemsVoucher.CommandText = "PRAGMA table_info(items)";
+                myreader = checkItemsVoucher.ExecuteReader();
+                nameColumn = myreader.GetOrdinal("Name");
                 found = false;
                 while (myreader.Read())
                 {
-                    if (myreader.GetString(value).Equals("voucher"))
+                    if (myreader.GetString(nameColumn).Equals("voucher"))
                     {
                         found = true;
                     }
@@ -265,9 +265,9 @@ namespace eKasaRestServer
                     createCmd.ExecuteNonQuery();
                 }
 
-                SQLiteCommand checkIco = db_connection.CreateCommand();
-                checkIco.CommandText = "SELECT COUNT(*) FROM environment WHERE name='PohodaIco'";
-                myreader = checkIco.ExecuteReader();
+                SQLiteCommand checkPohodaIco = db_connection.CreateCommand();
+                checkPohodaIco.CommandText = "SELECT COUNT(*) FROM environment WHERE name='PohodaIco'";
+                myreader = checkPohodaIco.ExecuteReader();
                 count = string.Empty;
                 while (myreader.Read())
                 {
@@ -285,11 +285,11 @@ namespace eKasaRestServer
                 SQLiteCommand checkBlockID = db_connection.CreateCommand();
                 checkBlockID.CommandText = "PRAGMA table_info(unsentreceipts)";
                 myreader = checkBlockID.ExecuteReader();
-                value = myreader.GetOrdinal("Name");
+                nameColumn = myreader.GetOrdinal("Name");
                 found = false;
                 while (myreader.Read())
                 {
-                    if (myreader.GetString(value).Equals("blockid"))
+                    if (myreader.GetString(nameColumn).Equals("blockid"))
                     {
                         found = true;
                     }
@@ -304,11 +304,11 @@ namespace eKasaRestServer
                 SQLiteCommand checkAttempt = db_connection.CreateCommand();
                 checkAttempt.CommandText = "PRAGMA table_info(unsentreceipts)";
                 myreader = checkAttempt.ExecuteReader();
-                value = myreader.GetOrdinal("Name");
+                nameColumn = myreader.GetOrdinal("Name");
                 found = false;
                 while (myreader.Read())
                 {
-                    if (myreader.GetString(value).Equals("attempt"))
+                    if (myreader.GetString(nameColumn).Equals("attempt"))
                     {
                         found = true;
                     }
@@ -369,7 +369,7 @@ namespace eKasaRestServer
             {
                 // Building ProgramLog records the error. The dialog then shows the message and
                 // stack trace, and the method carries on to close the connection.
-                ProgramLog log = new ProgramLog(e.Message, e.Source, e.StackTrace);
+                new ProgramLog(e.Message, e.Source, e.StackTrace);
                 MessageBox.Show(e.Message + Environment.NewLine + e.StackTrace, "ERROR",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -631,7 +631,7 @@ namespace eKasaRestServer
             //ak nastane chyba, vytvorím logy
             catch (Exception e)
             {
-                ProgramLog log = new ProgramLog(e.Message, e.Source, e.StackTrace);
+                new ProgramLog(e.Message, e.Source, e.StackTrace);
 
                 MessageBox.Show(e.Message + Environment.NewLine + e.StackTrace, "ERROR",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
