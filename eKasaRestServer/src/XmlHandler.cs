@@ -786,9 +786,9 @@ namespace eKasaRestServer
         public static void CreateErrorResponseToPohoda(string UUIDValue, int code)
         {
             SQLDriver sql = new SQLDriver();
-            string[] s1 = sql.Get("EnablePohoda");
+            string[] enablePohoda = sql.Get("EnablePohoda");
             // Nothing is written unless EnablePohoda is set to "true".
-            if (s1[1].Equals("true"))
+            if (enablePohoda[1].Equals("true"))
             {
                 string[] data = sql.Get("ProtocolID");
 
@@ -1213,24 +1213,24 @@ namespace eKasaRestServer
                     xmlDoc = XElement.Parse(client.GetStringAsync(url).Result);
 
                 XName name = "Version";
-                XElement o = xmlDoc.Element(name);
-                data.Add("version", o.Value);
+                XElement version = xmlDoc.Element(name);
+                data.Add("version", version.Value);
 
                 name = "Date";
-                XElement o1 = xmlDoc.Element(name);
-                data.Add("date", o1.Value);
+                XElement date = xmlDoc.Element(name);
+                data.Add("date", date.Value);
 
                 name = "ChangeLog";
-                XElement o2 = xmlDoc.Element(name);
-                data.Add("changelog", o2.Value);
+                XElement changeLog = xmlDoc.Element(name);
+                data.Add("changelog", changeLog.Value);
 
                 name = "Required";
-                XElement o3 = xmlDoc.Element(name);
-                data.Add("required", o3.Value);
+                XElement required = xmlDoc.Element(name);
+                data.Add("required", required.Value);
 
                 name = "Available";
-                XElement o4 = xmlDoc.Element(name);
-                data.Add("available", o4.Value);
+                XElement available = xmlDoc.Element(name);
+                data.Add("available", available.Value);
             }
             catch (Exception ex)
             {
@@ -1256,8 +1256,8 @@ namespace eKasaRestServer
             driver.Init(true, false);
             PrireTia.WebClient.IdentityData data = driver.EKasaDriver.GetIdentityData();
             string escapeChars = "\x1b\x74\x12";
-            string right = "\x1b\x40";
-            string center2 = "\n\n\n\n\n\n\n\n";
+            string initPrinter = "\x1b\x40";
+            string paperFeed = "\n\n\n\n\n\n\n\n";
             string cutPaper = "\x1b" + "\x69";
             string boldON = "\x1b" + "E" + "\x1";
             string boldOFF = "\x1b" + "E" + "\x0";
@@ -1270,8 +1270,8 @@ namespace eKasaRestServer
             if (!useCodes)
             {
                 escapeChars = String.Empty;
-                right = String.Empty;
-                center2 = String.Empty;
+                initPrinter = String.Empty;
+                paperFeed = String.Empty;
                 cutPaper = String.Empty;
                 boldON = String.Empty;
                 boldOFF = String.Empty;
@@ -1304,10 +1304,6 @@ namespace eKasaRestServer
                 default:
                     break;
             }
-            double cashInDrawer = param["paycash"];
-            double vklad = param["vklady"];
-            double invoicePaycash = param["paycashinvoice"];
-            double vyber = param["vybery"];
 
             string printSum = GetPrintSum(param["obrat"].ToString("N2"));
 
@@ -1350,7 +1346,7 @@ namespace eKasaRestServer
                 cutPrint + '\n' +
                 boldON + dwidthON + dwidth2ON + printSum + dwidth2OFF + dwidthOFF + boldOFF + '\n' +
                 cutPrint +
-                right;
+                initPrinter;
 
 
             // The device is stopped once the text is built. The caller sends the returned text to
@@ -1358,7 +1354,7 @@ namespace eKasaRestServer
             PrireTia.PrireTia.ChduDriver.StopDevice();
 
             // The feed lines and cut code come after the final reset.
-            return printBuffer + center2 + cutPaper;
+            return printBuffer + paperFeed + cutPaper;
         }
 
 
@@ -1428,8 +1424,7 @@ namespace eKasaRestServer
                         }
                     }
                 }
-                double cashInDrawer = totalPaycash + totalVklad + totalInvoicePaycash - totalVyber;
-                return cashInDrawer;
+                return totalPaycash + totalVklad + totalInvoicePaycash - totalVyber;
             }
             catch (Exception ex)
             {
@@ -1626,8 +1621,7 @@ namespace eKasaRestServer
         public string CreateVydajka()
         {
             // Called only for its one-second delay.
-            long val = GetUniqueNumberAsPerDate(DateTime.Now);
-            var t = val.ToString();
+            GetUniqueNumberAsPerDate(DateTime.Now);
             SQLDriver sql = new SQLDriver();
             XmlDocument xmldoc = new XmlDocument();
             XmlDeclaration dec = xmldoc.CreateXmlDeclaration("1.0", "UTF-8", null);
@@ -1763,10 +1757,10 @@ namespace eKasaRestServer
                     XmlElement stockItemDep = xmldoc.CreateElement("typ", "stockItem", typeNS);
                     stockItem.AppendChild(stockItemDep);
 
-                    XmlElement elIno = xmldoc.CreateElement("typ", "EAN", typeNS);
+                    XmlElement ean = xmldoc.CreateElement("typ", "EAN", typeNS);
                     // The item code (column 9) is sent as the EAN.
-                    elIno.InnerText = items[i, 9];
-                    stockItemDep.AppendChild(elIno);
+                    ean.InnerText = items[i, 9];
+                    stockItemDep.AppendChild(ean);
                 }
 
                 StringWriter sw = new StringWriter();
@@ -1962,7 +1956,7 @@ namespace eKasaRestServer
             XmlDocument doc = new XmlDocument();
             doc.Load(Program.terminalResponsePath);
             XmlElement root = doc.DocumentElement;
-            return new string[] { root.Attributes["state"].Value.ToString(), root.Attributes["note"].Value.ToString() };
+            return new string[] { root.Attributes["state"].Value, root.Attributes["note"].Value };
         }
 
         /// <summary>
@@ -2021,8 +2015,7 @@ namespace eKasaRestServer
                             try
                             {
                                 // An empty or non-numeric id maps to -1.
-                                int id = int.Parse(node.FirstChild.InnerText);
-                                data.CategoryID = id;
+                                data.CategoryID = int.Parse(node.FirstChild.InnerText);
                             }
                             catch (Exception e) when (e is ArgumentNullException || e is FormatException)
                             {
