@@ -60,11 +60,11 @@ namespace eKasaRestServer
                         try
                         {
                             System.Threading.Thread.Sleep(10);
-                    if (!serverEnabled)
-                    {
-                        server.ThreadSafeStop();
-                    }
-                }
+                            if (!serverEnabled)
+                            {
+                                server.ThreadSafeStop();
+                            }
+                        }
                         catch (System.Threading.ThreadInterruptedException exc) { }
                     }
                 }
@@ -118,7 +118,7 @@ namespace eKasaRestServer
                     MessageBoxManager.Register();
                     Application.EnableVisualStyles();
                     Application.SetCompatibleTextRenderingDefault(false);
-                    Main fApp = new Main();
+                    new Main();
                     Application.Run();
                 }
                 else

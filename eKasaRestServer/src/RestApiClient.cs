@@ -10,9 +10,9 @@ namespace eKasaRestServer
 
         /// <summary>
         /// The base address is built when the instance is created, so an IP change reaches only
-        /// clients constructed afterwards; the port is fixed at 8080.
+        /// clients constructed afterwards; the port is the server's fixed PORT.
         /// </summary>
-        private RestSharp.RestClient client = new RestClient("http://" + Main.getIP() + ":" + 8080.ToString());
+        private RestClient client = new RestClient(Program.PROTOCOL + Main.getIP() + ":" + Program.PORT);
 
         public RestAPIClient(string xml)
         {
@@ -24,40 +24,40 @@ namespace eKasaRestServer
         {
             // Default target for an ordinary receipt; any request type not matched below keeps
             // this endpoint.
-            string resource = "/ekasa/v1/receipts";
+            string resource = Program.PATH;
             var handler = new XmlHandler();
             string hardwareRequest = handler.CheckForHardwareRequest(xmlBody);
 
             if (hardwareRequest.Equals("PRINT_TICKET_COPY"))
             {
-                resource = "/ekasa/v1/receipts/print/last";
+                resource = Program.POHODA_LAST_RECEIPT_PATH;
             }
 
             // X and Z reports post to the same endpoint, so the service cannot tell them apart
             // from the path.
             if (hardwareRequest.Equals("PRINT_REPORT_X"))
             {
-                resource = "/ekasa/v1/reports/print/today"; 
+                resource = Program.POHODA_REPORT_X_PATH;
             }
 
             if (hardwareRequest.Equals("PRINT_REPORT_Z"))
             {
-                resource = "/ekasa/v1/reports/print/today";
+                resource = Program.POHODA_REPORT_X_PATH;
             }
 
             if (hardwareRequest.Equals("CONNECTION_TEST"))
             {
-                resource = "/ekasa/v1/connection/test";
+                resource = Program.POHODA_CONNECTION_TEST_PATH;
             }
 
             if (hardwareRequest.Equals("SEND_OFFLINE_RECEIPTS"))
             {
-                resource = "/ekasa/v1/receipts/send/offline";
+                resource = Program.POHODA_SEND_OFFLINE_PATH;
             }
 
             if (hardwareRequest.Equals("OPEN_DRAWER"))
             {
-                resource = "/ekasa/v1/drawer/open";
+                resource = Program.POHODA_OPEN_DRAWER_PATH;
             }
 
             // Display text is dropped here and nothing is sent to the service.
