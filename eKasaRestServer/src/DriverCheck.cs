@@ -19,7 +19,7 @@ namespace eKasaRestServer
 
             ManagementObjectSearcher searcher = new ManagementObjectSearcher(new SelectQuery("Win32_SystemDriver")
             {
-                Condition = "Name = 'silabser'"
+                Condition = "Name = '" + Program.SILICONLAB_DRIVER_NAME + "'"
             });
 
             var drivers = searcher.Get();
@@ -56,19 +56,19 @@ namespace eKasaRestServer
                 proc.StartInfo.UseShellExecute = true;
                 // BaseDirectory ends with a separator, so GetDirectoryName returns the base folder
                 // itself, and the installer is looked up in its driver subfolder.
-                proc.StartInfo.FileName = Path.Combine(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory), "driver/CP210xVCPInstaller_x64.exe");
+                proc.StartInfo.FileName = Path.Combine(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory), Program.SILICONLAB_DRIVER_PATH);
                 // Start does not wait for the installer to finish, so the driver may still be
                 // missing right after this returns.
                 proc.Start();
             }
             catch (Exception ex)
             {
-                SQLDriver l_sqlobj = new SQLDriver();
-                var larr = l_sqlobj.Get("DeveloperMode");
-                ProgramLog plog = new ProgramLog(ex.Message, ex.Source, ex.StackTrace, LogType.ErrorLog);
+                SQLDriver sql = new SQLDriver();
+                var developerMode = sql.Get("DeveloperMode");
+                new ProgramLog(ex.Message, ex.Source, ex.StackTrace, LogType.ErrorLog);
 
                 // Only the exact string "true" adds the stack trace to the message.
-                if (larr[1].Equals("true"))
+                if (developerMode[1].Equals("true"))
                 {
                     MessageBox.Show(ex.Message + System.Environment.NewLine + ex.StackTrace, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }

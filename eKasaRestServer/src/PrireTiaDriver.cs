@@ -11,6 +11,7 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using PrireTia;
 using PrireTia.CHDU;
+using PrireTia.Common;
 using PrireTia.WebClient;
 using Grapevine.Core.Shared;
 using HttpStatusCode = Grapevine.Core.Shared.HttpStatusCode;
@@ -68,20 +69,20 @@ namespace eKasaRestServer
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             SQLDriver sql = new SQLDriver();
 
-            var lineNumber = sql.Get("LineLength");
-            string printPath = @"PrintDefinitions/size_48";
+            var lineLength = sql.Get("LineLength");
+            string printPath = Program.RECEIPT_LINE_LENGTH_48_PATH;
 
 
             // Only "42" and "32" select other folders; any other value, including "48", uses
             // size_48.
-            switch (lineNumber[0])
+            switch (lineLength[0])
             {
                 case "42":
-                    printPath = @"PrintDefinitions/size_42";
+                    printPath = Program.RECEIPT_LINE_LENGTH_42_PATH;
                     break;
 
                 case "32":
-                    printPath = @"PrintDefinitions/size_32";
+                    printPath = Program.RECEIPT_LINE_LENGTH_32_PATH;
                     break;
 
             }
@@ -95,13 +96,13 @@ namespace eKasaRestServer
                 Directory.CreateDirectory(path);
             }
 
-            var kp = sql.Get("DriverPass");
+            var driverPass = sql.Get("DriverPass");
 
             PrireTia.PrireTiaInitResult initRes = EKasaDriver.Initialize(new PrireTia.Settings
             {
-                KeyStorePassword = kp[0],
+                KeyStorePassword = driverPass[0],
                 PrintTemplatesPath = path,
-                FsServiceTimeout = PrireTiaDriver._iTime
+                FsServiceTimeout = ServiceTimeout
             });
 
 
@@ -116,7 +117,7 @@ namespace eKasaRestServer
 
             // ErrorCode 4002 is not treated as an initialisation failure. Errors are shown and
             // stored in the status fields only while both IUInitSetup and AUInitSetup are "false".
-            if (!initRes.OK && initRes.ErrorCode != 4002)
+            if (!initRes.OK && initRes.ErrorCode != PrireTiaExceptionCode.NotWriteData)
             {
                 if (iuinitStr.Equals("false") && auinitStr.Equals("false"))
                 {
@@ -134,7 +135,7 @@ namespace eKasaRestServer
                     statusCode = initRes.ErrorCode;
                 }
             }
-            else if (initRes.WarningCode == 4)
+            else if (initRes.WarningCode == (int)PrireTiaWarningCode.ExpireCertificate)
             {
                 if (showErrors && isInit == true)
                 {
@@ -166,7 +167,7 @@ namespace eKasaRestServer
             // result skips the dialog above but still sends the error response to Pohoda. Warning
             // code 4 is the only warning that never triggers the response.
             if (!initRes.OK || initRes.ErrorCode != 0 ||
-              (initRes.WarningCode != 0 && initRes.WarningCode != 4))
+              (initRes.WarningCode != 0 && initRes.WarningCode != (int)PrireTiaWarningCode.ExpireCertificate))
             {
                 if (iuinitStr.Equals("false") && auinitStr.Equals("false"))
                 {
@@ -275,7 +276,7 @@ namespace eKasaRestServer
                             Print = PrireTiaPrintOptions.ToPrinter
                         });
 
-                String oldstatus = String.Empty;
+                String lastFailBlock = String.Empty;
 
                 // A failure reading the device status or the QR code must not stop the local
                 // record below. If this block throws part way, UID, ReceiptNumber and OKP keep the
@@ -286,19 +287,19 @@ namespace eKasaRestServer
                     ReceiptNumber = state.LastReceiptNumber;
                     UID = prireTiaSendResult.ReceiptId;
 
-                    oldstatus = state.LastFailBlock.ToString();
+                    lastFailBlock = state.LastFailBlock.ToString();
 
                     // The QR code is split on ':'. For "abc:1:2" with ReceiptId "abc", OKP becomes
                     // empty; with any other ReceiptId, OKP becomes "abc".
-                    var oo = prireTiaSendResult.QRCode.Split(new char[] { ':' });
+                    var qrParts = prireTiaSendResult.QRCode.Split(new char[] { ':' });
 
-                    if (oo[0].Equals(UID) == true)
+                    if (qrParts[0].Equals(UID) == true)
                     {
                         OKP = String.Empty;
                     }
                     else
                     {
-                        OKP = oo[0];
+                        OKP = qrParts[0];
                     }
 
                 }
@@ -310,14 +311,14 @@ namespace eKasaRestServer
 
 
                 String mod = "ONLINE";
-                if (prireTiaSendResult.ErrorCode == 1002)
+                if (prireTiaSendResult.ErrorCode == (int)PrireTiaErrorCode.WebClient.Network)
                 {
                     mod = "OFFLINE";
                 }
 
                 // An error takes precedence over a warning. Either one makes the method return
                 // false, but 1002 (offline) counts as success.
-                if (prireTiaSendResult.ErrorCode != 0 && prireTiaSendResult.ErrorCode != 1002)
+                if (prireTiaSendResult.ErrorCode != 0 && prireTiaSendResult.ErrorCode != (int)PrireTiaErrorCode.WebClient.Network)
                 {
                     statusMsg = prireTiaSendResult.ErrorMessage;
                     statusCode = prireTiaSendResult.ErrorCode;
@@ -339,7 +340,7 @@ namespace eKasaRestServer
                 if (prireTiaSendResult.ErrorCode != 0 || prireTiaSendResult.ErrorMessage != null ||
                                     prireTiaSendResult.WarningMessage != null || prireTiaSendResult.WarningCode != 0)
                 {
-                    if (prireTiaSendResult.ErrorCode != 1002)
+                    if (prireTiaSendResult.ErrorCode != (int)PrireTiaErrorCode.WebClient.Network)
                     {
                         if (prireTiaSendResult.ErrorCode != 0 || prireTiaSendResult.ErrorMessage != null)
                         {
@@ -395,10 +396,10 @@ namespace eKasaRestServer
 
                 // Only offline results are queued for SendUnsent, with the time formatted as
                 // dd.MM.yyyy HH:mm:ss and the device's last fail block.
-                if (prireTiaSendResult.ErrorCode == 1002) //OFFLINE MOD
+                if (prireTiaSendResult.ErrorCode == (int)PrireTiaErrorCode.WebClient.Network) //OFFLINE MOD
                 {
                     DateTime date = DateTime.Now;
-                    sql.InsertIntoUnsendReceits(ReceiptID, date.ToString("dd.MM.yyyy HH:mm:ss"), ReceiptNumber.ToString(), "OFFLINE", oldstatus);
+                    sql.InsertIntoUnsendReceits(ReceiptID, date.ToString("dd.MM.yyyy HH:mm:ss"), ReceiptNumber.ToString(), "OFFLINE", lastFailBlock);
                 }
 
 
@@ -454,7 +455,7 @@ namespace eKasaRestServer
             }
             catch (Exception e)
             {
-                ProgramLog log = new ProgramLog(e.Message, e.Source, e.StackTrace, LogType.ErrorLog);
+                new ProgramLog(e.Message, e.Source, e.StackTrace, LogType.ErrorLog);
 
                 SQLDriver sql = new SQLDriver();
                 if (sql.Get("DeveloperMode")[1].Equals("true"))
@@ -482,11 +483,11 @@ namespace eKasaRestServer
             try
             {
                 //ESC p OPEN DRAWER
-                EKasaDriver.PrintPlainText("\x1B" + "p" + "022" + "\x1B" + "p" + "122");
+                EKasaDriver.PrintPlainText(Program.OPEN_DRAWER_COMMAND);
             }
             catch (Exception e)
             {
-                ProgramLog log = new ProgramLog(e.Message, e.Source, e.StackTrace, LogType.ErrorLog);
+                new ProgramLog(e.Message, e.Source, e.StackTrace, LogType.ErrorLog);
                 SQLDriver sql = new SQLDriver();
                 if (sql.Get("DeveloperMode")[1].Equals("true"))
                 {
@@ -525,7 +526,7 @@ namespace eKasaRestServer
             }
             catch (Exception e)
             {
-                ProgramLog log = new ProgramLog(e.Message, e.Source, e.StackTrace, LogType.ErrorLog);
+                new ProgramLog(e.Message, e.Source, e.StackTrace, LogType.ErrorLog);
                 SQLDriver sql = new SQLDriver();
                 if (sql.Get("DeveloperMode")[1].Equals("true"))
                 {
@@ -558,7 +559,7 @@ namespace eKasaRestServer
                 {
                     Print = PrireTiaPrintOptions.No,
                     SendMode = PrireTiaWebClientSendMode.NotSet,
-                    FsServiceTimeout = _iTime
+                    FsServiceTimeout = ServiceTimeout
                 };
 
                 var unsendReceipts = sql.GetAllUnsentReceipts();
@@ -612,7 +613,7 @@ namespace eKasaRestServer
             catch (Exception e)
             {
                 PrireTia.PrireTia.ChduDriver.StopDevice();
-                ProgramLog log = new ProgramLog(e.Message, e.Source, e.StackTrace, LogType.ErrorLog);
+                new ProgramLog(e.Message, e.Source, e.StackTrace, LogType.ErrorLog);
                 if (sql.Get("DeveloperMode")[1].Equals("true"))
                 {
                     MessageBox.Show(e.Message + "\n" + e.StackTrace,
@@ -643,7 +644,7 @@ namespace eKasaRestServer
                 {
                     Print = PrireTiaPrintOptions.No,
                     SendMode = PrireTiaWebClientSendMode.NotSet,
-                    FsServiceTimeout = _iTime
+                    FsServiceTimeout = ServiceTimeout
                 };
 
                 var prireTiaSendResult = EKasaDriver.SendUnsend(unsentReceiptsSendRequest);
@@ -658,7 +659,7 @@ namespace eKasaRestServer
             catch (Exception e)
             {
                 PrireTia.PrireTia.ChduDriver.StopDevice();
-                ProgramLog log = new ProgramLog(e.Message, e.Source, e.StackTrace, LogType.ErrorLog);
+                new ProgramLog(e.Message, e.Source, e.StackTrace, LogType.ErrorLog);
                 if (sql.Get("DeveloperMode")[1].Equals("true"))
                 {
                     MessageBox.Show(e.Message + "\n" + e.StackTrace,
@@ -718,7 +719,7 @@ namespace eKasaRestServer
             }
             catch (Exception e)
             {
-                ProgramLog log = new ProgramLog(e.Message, e.Source, e.StackTrace, LogType.ErrorLog);
+                new ProgramLog(e.Message, e.Source, e.StackTrace, LogType.ErrorLog);
                 SQLDriver sql = new SQLDriver();
                 if (sql.Get("DeveloperMode")[1].Equals("true"))
                 {
@@ -778,7 +779,7 @@ namespace eKasaRestServer
         public Boolean SetIdentificationData(string filePath)
         {
             var initRes = EKasaDriver.SetIdentityDataFromFile(filePath);
-            if (!initRes.OK && initRes.ErrorCode != 4002)
+            if (!initRes.OK && initRes.ErrorCode != PrireTiaExceptionCode.NotWriteData)
             {
                 MessageBox.Show(
                initRes.Message,
@@ -855,7 +856,7 @@ namespace eKasaRestServer
         {
             var sql = new SQLDriver();
             var initRes = EKasaDriver.SetAuthDataFromFile(filePath, pass);
-            if (!initRes.OK && initRes.ErrorCode != 4002)
+            if (!initRes.OK && initRes.ErrorCode != PrireTiaExceptionCode.NotWriteData)
             {
                 MessageBox.Show(
                    initRes.Message,
@@ -913,7 +914,7 @@ namespace eKasaRestServer
         /// Shared timeout passed as FsServiceTimeout to Init and to both resend requests; changing
         /// it affects all instances.
         /// </summary>
-        public static int _iTime = 2000;
+        public static int ServiceTimeout = 2000;
 
         /// <summary>
         /// Sends and prints a receipt like Execute but stores nothing locally and leaves the status
@@ -934,7 +935,7 @@ namespace eKasaRestServer
                 });
 
                 MessageBoxIcon msgIcon = MessageBoxIcon.Information;
-                if (prireTiaSendResult.ErrorCode != 0 && prireTiaSendResult.ErrorCode != 1002)
+                if (prireTiaSendResult.ErrorCode != 0 && prireTiaSendResult.ErrorCode != (int)PrireTiaErrorCode.WebClient.Network)
                 {
                     msgIcon = MessageBoxIcon.Error;
                 }
@@ -949,7 +950,7 @@ namespace eKasaRestServer
                 if (prireTiaSendResult.BlockId != 0 || prireTiaSendResult.ErrorCode != 0 || prireTiaSendResult.ErrorMessage != null ||
                                     prireTiaSendResult.WarningMessage != null || prireTiaSendResult.WarningCode != 0)
                 {
-                    if (prireTiaSendResult.ErrorCode != 1002)
+                    if (prireTiaSendResult.ErrorCode != (int)PrireTiaErrorCode.WebClient.Network)
                     {
                         MessageBox.Show($"BlockId = {prireTiaSendResult.BlockId}\n" +
                              $"ErrorCode = {prireTiaSendResult.ErrorCode}\n" +
@@ -999,7 +1000,7 @@ namespace eKasaRestServer
             catch (Exception e)
             {
                 PrireTia.PrireTia.ChduDriver.StopDevice();
-                ProgramLog log = new ProgramLog(e.Message, e.Source, e.StackTrace, LogType.ErrorLog);
+                new ProgramLog(e.Message, e.Source, e.StackTrace, LogType.ErrorLog);
                 SQLDriver sql = new SQLDriver();
                 if (sql.Get("DeveloperMode")[1].Equals("true"))
                 {
@@ -1076,7 +1077,7 @@ namespace eKasaRestServer
             catch (Exception e)
             {
                 PrireTia.PrireTia.ChduDriver.StopDevice();
-                ProgramLog log = new ProgramLog(e.Message, e.Source, e.StackTrace, LogType.ErrorLog);
+                new ProgramLog(e.Message, e.Source, e.StackTrace, LogType.ErrorLog);
                 SQLDriver sql = new SQLDriver();
                 if (sql.Get("DeveloperMode")[1].Equals("true"))
                 {
@@ -1158,7 +1159,7 @@ namespace eKasaRestServer
             }
             catch (Exception e)
             {
-                ProgramLog log = new ProgramLog(e.Message, e.Source, e.StackTrace, LogType.ErrorLog);
+                new ProgramLog(e.Message, e.Source, e.StackTrace, LogType.ErrorLog);
                 SQLDriver sql = new SQLDriver();
                 if (sql.Get("DeveloperMode")[1].Equals("true"))
                 {

@@ -184,7 +184,7 @@ namespace eKasaRestServer
                     }
                     catch (Exception ex)
                     {
-                        ProgramLog logger = new ProgramLog(ex.Message, ex.Source, ex.StackTrace, LogType.ErrorLog);
+                        new ProgramLog(ex.Message, ex.Source, ex.StackTrace, LogType.ErrorLog);
                         context.Response.StatusCode = HttpStatusCode.InternalServerError;
                         context.Response.ContentEncoding = Encoding.UTF8;
                         context.Response.ContentType = ContentType.HTML;
@@ -295,7 +295,7 @@ namespace eKasaRestServer
                     }
                     catch (Exception ex)
                     {
-                        ProgramLog logger = new ProgramLog(ex.Message, ex.Source, ex.StackTrace, LogType.ErrorLog);
+                        new ProgramLog(ex.Message, ex.Source, ex.StackTrace, LogType.ErrorLog);
                         context.Response.StatusCode = HttpStatusCode.InternalServerError;
                         context.Response.ContentEncoding = Encoding.UTF8;
                         context.Response.ContentType = ContentType.HTML;
