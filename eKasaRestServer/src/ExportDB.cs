@@ -74,8 +74,8 @@ namespace eKasaRestServer
 
 		private void ButtonOK_Click(object sender, EventArgs e)
 		{
-			SQLDriver sQLDriver = new SQLDriver();
-			string[] array = sQLDriver.Get("DeveloperMode");
+			SQLDriver sql = new SQLDriver();
+			string[] developerMode = sql.Get("DeveloperMode");
 			statusStrip.Visible = true;
 			progressBar.Value = 20;
 			if (textBoxPath.Text.Length <= 0)
@@ -104,20 +104,20 @@ namespace eKasaRestServer
 					exportSeparator = " " + textBoxSeparator.Text + " ";
 					// Stays ".csv" when SelectedIndex is -1, which happens when the combo text was
 					// typed rather than picked.
-					string text = ".csv";
+					string extension = ".csv";
 					if (comboBoxExt.SelectedIndex == 0)
 					{
-						text = ".csv";
+						extension = ".csv";
 					}
 					else if (comboBoxExt.SelectedIndex == 1)
 					{
-						text = ".txt";
+						extension = ".txt";
 					}
 					// Joins the parts with "/" to match the slashes from Button1_Click. For
 					// example, "C:/Exports", "data" and index 0 give "C:/Exports/data.csv".
-					exportPath = textBoxPath.Text + "/" + textBoxFileName.Text + text;
+					exportPath = textBoxPath.Text + "/" + textBoxFileName.Text + extension;
 					progressBar.Value = 90;
-					sQLDriver.ExportDatabase(exportSeparator, exportPath);
+					sql.ExportDatabase(exportSeparator, exportPath);
 					progressBar.Value = 100;
 					MessageBox.Show("Export databázy prebehol úspešne", "Export Databázy", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 					Close();
@@ -128,7 +128,7 @@ namespace eKasaRestServer
 					// The stack trace is shown only when the second element of the DeveloperMode
 					// lookup is exactly "true" (case-sensitive). Otherwise only the message is
 					// shown.
-					if (array[1].Equals("true"))
+					if (developerMode[1].Equals("true"))
 					{
 						MessageBox.Show(ex.Message + Environment.NewLine + ex.StackTrace, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 					}
@@ -165,8 +165,8 @@ namespace eKasaRestServer
 			if (textBoxFileName.Text.Contains("."))
 			{
 				int startIndex = textBoxFileName.Text.LastIndexOf('.');
-				string text = textBoxFileName.Text.Substring(startIndex);
-				MessageBox.Show(string.Format("Názov súboru nemôže obsahovať príponu súboru ({0}) !", text), "Chybná prípona súboru", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+				string extension = textBoxFileName.Text.Substring(startIndex);
+				MessageBox.Show(string.Format("Názov súboru nemôže obsahovať príponu súboru ({0}) !", extension), "Chybná prípona súboru", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 			}
 		}
 

@@ -21,11 +21,11 @@ namespace eKasaRestServer
         /// </summary>
         public static bool stopWatcher = false;
 
-        public static bool __PohodaEnabled = false;
-        public static string __PohodaInPath;
-        public static string __PohodaOutPath;
-        public static string __PohodaIn;
-        public static string __PohodaOut;
+        public static bool pohodaEnabled = false;
+        public static string pohodaInPath;
+        public static string pohodaOutPath;
+        public static string pohodaIn;
+        public static string pohodaOut;
 
         /// <summary>
         /// Monitors the shared folder and if new file is ready, parse it and process it
@@ -38,40 +38,40 @@ namespace eKasaRestServer
             try
             {
                 // Reads index 1 of the setting, while the path settings below use index 0.
-                __PohodaEnabled = bool.Parse(Driver.Get("EnablePohoda")[1]);
+                pohodaEnabled = bool.Parse(Driver.Get("EnablePohoda")[1]);
 
-                if (!__PohodaEnabled)
+                if (!pohodaEnabled)
                 {
                     return;
                 }
 
                 // The stored value is a full file path; it is split into a folder for the watcher
                 // and a file name for its filter.
-                string __PohodaInTemp = Driver.Get("PohodaIn")[0];
+                string pohodaInSetting = Driver.Get("PohodaIn")[0];
                 // Normalises backslashes so both separator styles split the same way, e.g.
                 // "C:\x\in.xml" gives ["C:", "x", "in.xml"].
-                string[] __PohodaInContent = __PohodaInTemp.Replace('\\', '/').Split('/');
-                __PohodaIn = __PohodaInContent.Last();
+                string[] pohodaInParts = pohodaInSetting.Replace('\\', '/').Split('/');
+                pohodaIn = pohodaInParts.Last();
 
-                string __PohodaOutTemp = Driver.Get("PohodaOut")[0];
-                string[] __PohodaOutContent = __PohodaOutTemp.Replace('\\', '/').Split('/');
-                __PohodaOut = __PohodaOutContent.Last();
+                string pohodaOutSetting = Driver.Get("PohodaOut")[0];
+                string[] pohodaOutParts = pohodaOutSetting.Replace('\\', '/').Split('/');
+                pohodaOut = pohodaOutParts.Last();
 
                 // Only the trailing file name is cut off, so a folder name containing it stays whole.
-                string __PohodaInSetupTemp = __PohodaInTemp.Substring(0, __PohodaInTemp.Length - __PohodaInContent.Last().Length);
+                string pohodaInFolder = pohodaInSetting.Substring(0, pohodaInSetting.Length - pohodaInParts.Last().Length);
                 // Drops the trailing separator left behind, e.g. "C:/x/" becomes "C:/x".
-                __PohodaInPath = __PohodaInSetupTemp.Remove(__PohodaInSetupTemp.Length - 1, 1);
+                pohodaInPath = pohodaInFolder.Remove(pohodaInFolder.Length - 1, 1);
 
-                string __PohodaOutSetupTemp = __PohodaOutTemp.Substring(0, __PohodaOutTemp.Length - __PohodaOutContent.Last().Length);
-                __PohodaOutPath = __PohodaOutSetupTemp.Remove(__PohodaOutSetupTemp.Length - 1, 1);
+                string pohodaOutFolder = pohodaOutSetting.Substring(0, pohodaOutSetting.Length - pohodaOutParts.Last().Length);
+                pohodaOutPath = pohodaOutFolder.Remove(pohodaOutFolder.Length - 1, 1);
 
                 using (FileSystemWatcher watcher = new FileSystemWatcher())
                 {
-                    watcher.Path = __PohodaInPath;
+                    watcher.Path = pohodaInPath;
                     // Only file name changes raise events, so rewriting an existing file in place
                     // is not reported through Changed.
                     watcher.NotifyFilter = NotifyFilters.FileName;
-                    watcher.Filter = __PohodaIn;
+                    watcher.Filter = pohodaIn;
 
                     watcher.Changed += OnChanged;
                     // Created and Changed share one handler, so a single file can be processed
