@@ -48,10 +48,10 @@ namespace eKasaRestServer
             catch (System.ComponentModel.Win32Exception err)
             {
                 new ProgramLog(err.Message, err.Source, err.StackTrace, LogType.ErrorLog);
-                SQLDriver sQLDriver = new SQLDriver();
+                SQLDriver sql = new SQLDriver();
                 // Index 1 of the DeveloperMode setting holds its value. "true" adds the error code
                 // and stack trace to the message box.
-                if (sQLDriver.Get("DeveloperMode")[1].Equals("true"))
+                if (sql.Get("DeveloperMode")[1].Equals("true"))
                 {
                     MessageBox.Show(err.Message + "\nCode: " + err.ErrorCode + "\nStackTrace:\n" + err.StackTrace, err.GetType().ToString(), MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
@@ -91,8 +91,8 @@ namespace eKasaRestServer
                 catch (System.ComponentModel.Win32Exception err)
                 {
                     new ProgramLog(err.Message, err.Source, err.StackTrace, LogType.ErrorLog);
-                    SQLDriver sQLDriver = new SQLDriver();
-                    if (sQLDriver.Get("DeveloperMode")[1].Equals("true"))
+                    SQLDriver sql = new SQLDriver();
+                    if (sql.Get("DeveloperMode")[1].Equals("true"))
                     {
 
                         MessageBox.Show(err.Message + "\nCode: " + err.ErrorCode + "\nStakTrace:\n" + err.StackTrace, err.GetType().ToString(), MessageBoxButtons.OK, MessageBoxIcon.Error);

@@ -29,7 +29,7 @@ namespace eKasaRestServer
             // The directory and both files must exist before AppendAllText, which would fail on a
             // missing directory.
             CheckLogFiles();
-            SQLDriver d = new SQLDriver();
+            SQLDriver sql = new SQLDriver();
             try
             {
                 if (type == LogType.ErrorLog)
@@ -39,7 +39,7 @@ namespace eKasaRestServer
                     File.AppendAllText(logFilePath, AppendErrorLog(caption, code, stacktrace));
                     // Index 1 of the setting row holds its value. The comparison is case
                     // sensitive, so only the exact text "true" enables upload.
-                    if (d.Get("SendErrors")[1].Equals("true"))
+                    if (sql.Get("SendErrors")[1].Equals("true"))
                     {
                         // The upload runs after the append, so the file sent already contains this
                         // entry.
@@ -50,7 +50,7 @@ namespace eKasaRestServer
                 else if (type == LogType.RequestLog)
                 {   
                     // Request entries are never uploaded, only appended locally.
-                    File.AppendAllText(requestlogFilePath, AppendRequestlLog(caption, code, stacktrace ));
+                    File.AppendAllText(requestlogFilePath, AppendRequestLog(caption, code, stacktrace ));
                 }
                     
             }
@@ -58,7 +58,7 @@ namespace eKasaRestServer
             {
                 // This reads a second setting inside the catch, so a failing settings lookup here
                 // is not caught by this constructor.
-                if (d.Get("DeveloperMode")[1].Equals("true"))
+                if (sql.Get("DeveloperMode")[1].Equals("true"))
                     MessageBox.Show(ex.Message + "\n" + ex.StackTrace, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 else
                     MessageBox.Show(ex.Message, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -111,7 +111,7 @@ namespace eKasaRestServer
                 }
                 catch (Exception ex)
                 {
-                    stringBuilder.AppendLine($" Name: {"NULL"}");
+                    stringBuilder.AppendLine(" Name: NULL");
                 }
                 
                 stringBuilder.AppendLine($" Version: {Application.ProductVersion}");
@@ -142,7 +142,7 @@ namespace eKasaRestServer
                 return $"\nERROR WHILE WRITING STACK TRACE{Environment.NewLine} Name: {caption}{Environment.NewLine} Info: {code}{Environment.NewLine} StackTrace:{Environment.NewLine} {stacktrace}";
             }
         }
-        private string AppendRequestlLog(string caption, string code, string stacktrace)
+        private string AppendRequestLog(string caption, string code, string stacktrace)
         {
             StringBuilder stringBuilder = new StringBuilder();
             try
@@ -160,7 +160,7 @@ namespace eKasaRestServer
                 }
                 catch (Exception ex)
                 {
-                    stringBuilder.AppendLine($" Name: {"NULL"}");
+                    stringBuilder.AppendLine(" Name: NULL");
                 }
 
                 stringBuilder.AppendLine($" Version: {Application.ProductVersion}");
@@ -207,7 +207,7 @@ namespace eKasaRestServer
                     // replacing the previous upload for that name.
                     // The environment variable LOG_FTP_URL points the upload at another server.
                     string folder = Environment.GetEnvironmentVariable("LOG_FTP_URL") ?? "ftp://ftp.vendor.example/assets/EvleVex/logs/";
-                    client.UploadFile(folder + "error-" + exceptionChar.Aggregate(identity.getCorporateBodyFullName(), (p1, p2) => p1.Replace(p2, '-')) + ".log", WebRequestMethods.Ftp.UploadFile, logFilePath);
+                    client.UploadFile(folder + "error-" + exceptionChar.Aggregate(identity.getCorporateBodyFullName(), (name, c) => name.Replace(c, '-')) + ".log", WebRequestMethods.Ftp.UploadFile, logFilePath);
                 }
             }
             catch (Exception ex)
