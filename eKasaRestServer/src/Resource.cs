@@ -464,7 +464,7 @@ namespace eKasaRestServer
             return context;
         }
         [RestRoute(HttpMethod = Grapevine.Core.Shared.HttpMethod.GET, PathInfo = "")]
-        public IHttpContext OnGetData2(IHttpContext context)
+        public IHttpContext OnGetBase(IHttpContext context)
         {
             context.Response.StatusCode = HttpStatusCode.NOT_FOUND;
             context.Response.ContentType = ContentType.TEXT_XML;
