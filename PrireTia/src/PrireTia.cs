@@ -25,7 +25,7 @@ namespace PrireTia
         /// <summary>
         /// Until Initialize succeeds, every send returns this error without contacting the service.
         /// </summary>
-        private PrireTiaInitResult initResult = new PrireTiaInitResult { OK = false, ErrorCode = 100, Message = "Not initialized" };
+        private PrireTiaInitResult initResult = new PrireTiaInitResult { OK = false, ErrorCode = (int)PrireTiaErrorCode.Init.NotInitialized, Message = "Not initialized" };
 
         internal const string SWID = "SOFTWARE_ID_PLACEHOLDER";
 
@@ -124,7 +124,7 @@ namespace PrireTia
             }
             catch (Exception ex)
             {
-                initResult.ErrorCode = 999;
+                initResult.ErrorCode = (int)PrireTiaErrorCode.Init.CriticalError;
                 initResult.Message = ex.Message;
                 initResult.OK = false;
                 return initResult;
@@ -196,17 +196,17 @@ namespace PrireTia
         {
             if (identityData.getDic() != keyStoreData.DIC)
             {
-                return new PrireTiaInitResult { OK = false, Message = "Nezhoduje sa DIČ v AU a IU", ErrorCode = 101 };
+                return new PrireTiaInitResult { OK = false, Message = "Nezhoduje sa DIČ v AU a IU", ErrorCode = (int)PrireTiaErrorCode.Init.DicMismatch };
             }
 
             if (identityData.getCashRegisterCode() != keyStoreData.CashRegisterCode)
             {
-                return new PrireTiaInitResult { OK = false, Message = "Nezhoduje sa DKP v AU a IU", ErrorCode = 102 };
+                return new PrireTiaInitResult { OK = false, Message = "Nezhoduje sa DKP v AU a IU", ErrorCode = (int)PrireTiaErrorCode.Init.DkpMismatch };
             }
 
             if (keyStoreData.ExpirationDate < DateTime.Now)
             {
-                return new PrireTiaInitResult { OK = false, Message = "Certifikát AU expiroval.", ErrorCode = 103 };
+                return new PrireTiaInitResult { OK = false, Message = "Certifikát AU expiroval.", ErrorCode = (int)PrireTiaErrorCode.Init.CertExpired };
             }
 
             return new PrireTiaInitResult { OK = true };
@@ -257,7 +257,7 @@ namespace PrireTia
             }
             catch (Exception ex)
             {
-                return new PrireTiaInitResult { OK = false, ErrorCode = 999, Message = ex.Message };
+                return new PrireTiaInitResult { OK = false, ErrorCode = (int)PrireTiaErrorCode.Init.CriticalError, Message = ex.Message };
             }
             return initResult;
         }
@@ -296,7 +296,7 @@ namespace PrireTia
             }
             catch (Exception ex)
             {
-                return new PrireTiaInitResult { OK = false, ErrorCode = 999, Message = ex.Message };
+                return new PrireTiaInitResult { OK = false, ErrorCode = (int)PrireTiaErrorCode.Init.CriticalError, Message = ex.Message };
             }
             return initResult;
         }
@@ -318,7 +318,7 @@ namespace PrireTia
 
                 // Code 1006 returns at once and leaves LockCHDU untouched. Any other error stops
                 // the loop and then clears the lock.
-                if (tmpRes.ErrorCode == 1006)
+                if (tmpRes.ErrorCode == (int)PrireTiaErrorCode.WebClient.FSReturnedError)
                 {
                     return ret.ToArray();
                 }
@@ -604,11 +604,11 @@ namespace PrireTia
 
                 // Error 1002 still counts as sent and logged: it falls through and is stored as a
                 // failure. Other errors return without writing to the device.
-                if (sendResult.ErrorType != 0 && sendResult.ErrorType != 1002)
+                if (sendResult.ErrorType != 0 && sendResult.ErrorType != (int)PrireTiaErrorCode.WebClient.Network)
                 {
                     if (sendResult.ResponseMessage != null && !string.IsNullOrEmpty(sendResult.ResponseMessage.getEkasaErrorCode()))
                     {
-                        return new PrireTiaSendResult { ErrorCode = 1006, ErrorMessage = sendResult.ResponseMessage.getEkasaErrorCode() + " " +
+                        return new PrireTiaSendResult { ErrorCode = (int)PrireTiaErrorCode.WebClient.FSReturnedError, ErrorMessage = sendResult.ResponseMessage.getEkasaErrorCode() + " " +
                                                               sendResult.ResponseMessage.getResponseErrorMessage() + " " + sendResult.ResponseMessage.getText() + " " +
                                                               string.Join(",",sendResult.ResponseMessage.getValidationErrors().ToArray()) };
                     }
@@ -723,7 +723,7 @@ namespace PrireTia
                     }
 
                     ret.ErrorCode = sendResult.ErrorType;
-                    if (sendResult.ErrorType == 1006 && sendResult.ResponseMessage != null)
+                    if (sendResult.ErrorType == (int)PrireTiaErrorCode.WebClient.FSReturnedError && sendResult.ResponseMessage != null)
                     {
                         ret.ErrorMessage = sendResult.ResponseMessage.getEkasaErrorCode() + " " +
                                                               sendResult.ResponseMessage.getResponseErrorMessage() + " " + sendResult.ResponseMessage.getText() + " " +

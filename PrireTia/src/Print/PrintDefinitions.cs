@@ -34,7 +34,7 @@ namespace PrireTia.Print
                     if (this.ContainsKey(pd.Type))
                     {
                         string duplicitFileName = this[pd.Type].FileName;
-                        throw new PrireTiaException(2006, "Duplicitný definičný súbor pre typ " + pd.Type + "(" + fileNameUpper + " vs " + duplicitFileName + ")");
+                        throw new PrireTiaException((int)PrireTiaErrorCode.PrintEngine.DuplicateDefinitionFile, "Duplicitný definičný súbor pre typ " + pd.Type + "(" + fileNameUpper + " vs " + duplicitFileName + ")");
                     }
                     else
                         this.Add(pd.Type, pd);
@@ -45,7 +45,7 @@ namespace PrireTia.Print
             // The settings file is required; loading fails without it, even after the definitions
             // have been read.
             if (this.Settings == null)
-                throw new PrireTiaException(2007,"Chýba definičný súbor print_settings.xml");
+                throw new PrireTiaException((int)PrireTiaErrorCode.PrintEngine.MissingSettingsFile, "Chýba definičný súbor print_settings.xml");
 
         }    
 
@@ -70,7 +70,7 @@ namespace PrireTia.Print
             if (this.ContainsKey(key))
                 return this[key];
             else
-                throw new PrireTiaException(2002, "Neexistuje definícia pre typ " + key);
+                throw new PrireTiaException((int)PrireTiaErrorCode.PrintEngine.DefinitionNotExist, "Neexistuje definícia pre typ " + key);
         }
     }
 }

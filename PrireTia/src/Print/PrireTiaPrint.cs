@@ -190,7 +190,7 @@ namespace PrireTia.Print
                     type = dataMessage.items[i].itemType;
 
                 if(!pd.Items.ContainsKey(type))
-                    throw new PrireTiaException(2003, "Neexistuje tlačová definícia riadku typu "+type);
+                    throw new PrireTiaException((int)PrireTiaErrorCode.PrintEngine.ItemDefinitionNotExists, "Neexistuje tlačová definícia riadku typu "+type);
 
                 sb.Append(pd.Items[type].GetContent(pd, dataMessage, dataMessage.items[i], id, Definitions.Settings, kopia, neplatnyDoklad));
 

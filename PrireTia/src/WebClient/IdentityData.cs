@@ -146,11 +146,11 @@ namespace PrireTia.WebClient
             }
             catch (Exception ex)
             {
-                throw new PrireTiaWebClientException(PrireTiaErrorCode.WebClient.InputParseError, ("Identity data"), ex);
+                throw new PrireTiaWebClientException(PrireTiaErrorCode.WebClient.InputParseError, "Identity data", ex);
             }
 
             if (string.IsNullOrEmpty(dic) || string.IsNullOrEmpty(cashRegisterCode))
-                throw new PrireTiaException(1000, "Nesprávne nainicializované Identity data");
+                throw new PrireTiaException((int)PrireTiaErrorCode.WebClient.InputParseError, "Nesprávne nainicializované Identity data");
         }
         #endregion
 

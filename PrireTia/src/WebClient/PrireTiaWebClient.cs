@@ -79,7 +79,7 @@ namespace PrireTia.WebClient
             {
                 if (ex is WebException)
                 {
-                    response.ErrorType = 1002;
+                    response.ErrorType = (int)PrireTiaErrorCode.WebClient.Network;
                     response.Message = ex.Message;
 
                     WebException exception = (WebException)ex;
@@ -89,7 +89,7 @@ namespace PrireTia.WebClient
                         if (webResponse != null)
                         {
                             if (webResponse.StatusCode == HttpStatusCode.BadRequest)
-                                response.ErrorType = 1006;
+                                response.ErrorType = (int)PrireTiaErrorCode.WebClient.FSReturnedError;
 
                             response.StateCode = -(int)webResponse.StatusCode;
                         }
@@ -159,7 +159,7 @@ namespace PrireTia.WebClient
                 }
                 else
                 {
-                    response.ErrorType = 1005;
+                    response.ErrorType = (int)PrireTiaErrorCode.WebClient.Other;
                     response.Message = ex.Message;
                 }
 
