@@ -8,23 +8,23 @@ namespace PrireTia.WebClient
         private StringWriter writer;
         private bool isClosed = true;
 
-        public void startTag(string s1)
+        public void startTag(string name)
         {
             if (!isClosed)
                 writer.Write(">");
             writer.Write('<');
-            writer.Write(s1);
+            writer.Write(name);
             isClosed = false;
         }
         
-        public void attribute(string s1, string s2)
+        public void attribute(string name, string value)
         {
-            if (s2 != null)
+            if (value != null)
             {
                 writer.Write(' ');
-                writer.Write(s1);
+                writer.Write(name);
                 writer.Write("=\"");
-                writer.Write(s2.Replace("&", "&amp;").Replace("\"", "&quot;").Replace("<", "&lt;"));
+                writer.Write(value.Replace("&", "&amp;").Replace("\"", "&quot;").Replace("<", "&lt;"));
                 writer.Write('"');
             }
         }
@@ -49,7 +49,7 @@ namespace PrireTia.WebClient
             writer.Write(s);
         }
 
-        public void endTag(string s1)
+        public void endTag(string name)
         {
             if (!isClosed)
             {
@@ -57,7 +57,7 @@ namespace PrireTia.WebClient
                 isClosed = true;
             }
             writer.Write("</");
-            writer.Write(s1);
+            writer.Write(name);
             writer.Write('>');
         }
 
