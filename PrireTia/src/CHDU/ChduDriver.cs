@@ -123,7 +123,7 @@ namespace PrireTia.CHDU
                     {
                         // A config value of 0 turns the check off, and any other value turns it
                         // on.
-                        SetPrinterCheckReady(printerCheckReady == 0 ? false : true);
+                        SetPrinterCheckReady(printerCheckReady != 0);
                     }
                 }               
             }
@@ -402,8 +402,8 @@ namespace PrireTia.CHDU
 
                 if(readNext)
                 {
-                    long l = BConvert.BytesToLong (data.GetRange(2,2));
-                    for (int i = 0; i < l; ++i)
+                    long length = BConvert.BytesToLong (data.GetRange(2,2));
+                    for (int i = 0; i < length; ++i)
                     {
                         int readByte = _port.ReadByte();
                         data.Add((byte)readByte);
@@ -425,9 +425,8 @@ namespace PrireTia.CHDU
 
             _port.Write(bytes, 0, bytes.Length);
 
-            List<byte> responseBytes = new List<byte>();           
             // Only commands starting with "RD" carry a trailing data block.
-            responseBytes = ReadData(BConvert.BytesToString(commandBytes.GetRange(0,2)) == "RD"); ;
+            List<byte> responseBytes = ReadData(BConvert.BytesToString(commandBytes.GetRange(0,2)) == "RD");
 
             if (responseBytes.Count < 2)
             {
@@ -564,9 +563,7 @@ namespace PrireTia.CHDU
 
             if (bytes.Count == 8)
             {
-                long blockCount = BConvert.BytesToLong(bytes.GetRange(4, 4)); ;                
-
-                return blockCount;
+                return BConvert.BytesToLong(bytes.GetRange(4, 4));
             }
             else
             {
@@ -593,7 +590,7 @@ namespace PrireTia.CHDU
             {
                 ChduBlockIndex blockIndex = ReadBlockIndex(currentIndex);
 
-                if (typesBlock.ToArray().Contains(blockIndex.MessageType))
+                if (typesBlock.Contains(blockIndex.MessageType))
                 {
                     if (blockIndex.IsStartMessage)
                     {
@@ -1123,8 +1120,7 @@ namespace PrireTia.CHDU
                     {
                         try
                         {
-                            MessageStamp stamp = BConvert.GetObject(blockData.Data.ToList(), typeof(MessageStamp)) as MessageStamp;
-                            return stamp;
+                            return BConvert.GetObject(blockData.Data.ToList(), typeof(MessageStamp)) as MessageStamp;
                         }
                         catch (Exception)
                         {
