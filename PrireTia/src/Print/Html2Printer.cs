@@ -29,11 +29,11 @@ namespace PrireTia.Print
 
             using (MemoryStream ms = new MemoryStream())
             {
-                using (StringReader f = new StringReader(html))
+                using (StringReader htmlReader = new StringReader(html))
                 {
                     // The input is read as XML, so it must be well formed (for example "<br/>",
                     // not "<br>"). Otherwise the reader throws XmlException.
-                    using (XmlTextReader reader = new XmlTextReader(f))
+                    using (XmlTextReader reader = new XmlTextReader(htmlReader))
                     {
                         while (reader.Read())
                         {
@@ -71,11 +71,11 @@ namespace PrireTia.Print
                                                 if ((type != null) && type.Equals("qr") && !String.IsNullOrEmpty(alt))
                                                 {
                                                     string dotSize = reader.GetAttribute("data-dot-size");
-                                                    int dotsize0 = 3;
+                                                    int qrDotSize = 3;
                                                     if (!String.IsNullOrEmpty(dotSize))
-                                                        dotsize0 = Convert.ToInt32(dotSize);
+                                                        qrDotSize = Convert.ToInt32(dotSize);
 
-                                                    printQRcode(ms, alt, printSettings.Encoding, dotsize0);
+                                                    printQRcode(ms, alt, printSettings.Encoding, qrDotSize);
                                                 }
                                                 else
                                                 {
@@ -218,7 +218,7 @@ namespace PrireTia.Print
 
         private static int GetHexVal(char hex)
         {
-            int val = (int)hex;
+            int val = hex;
             //For uppercase A-F letters:
             return val - (val < 58 ? 48 : 55);
         }

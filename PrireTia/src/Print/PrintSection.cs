@@ -35,7 +35,7 @@ namespace PrireTia.Print
 
         public PrintSection(XmlTextReader xr)
         {
-            object attr = xr.GetAttribute("HideIfAllNull");
+            string attr = xr.GetAttribute("HideIfAllNull");
             if (attr != null)
                 HideIfAllNull = Convert.ToBoolean(attr);
 
@@ -48,7 +48,7 @@ namespace PrireTia.Print
 
             attr = xr.GetAttribute("Hide");
             if (attr != null)
-                Hide = (PrintSectionHideMode)Enum.Parse(typeof(PrintSectionHideMode), attr.ToString());
+                Hide = (PrintSectionHideMode)Enum.Parse(typeof(PrintSectionHideMode), attr);
 
 
             StringBuilder sb = new StringBuilder();

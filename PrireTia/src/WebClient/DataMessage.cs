@@ -509,9 +509,9 @@ namespace PrireTia.WebClient
 									// SendingCount keeps its default of 1 unless the attribute is
 									// present. A non-numeric value throws, and that surfaces as an
 									// InputParseError.
-									string obj = reader.GetAttribute("SendingCount");
-									if(obj != null)
-										sendingCount = Convert.ToInt32(obj);
+									string sendingCountText = reader.GetAttribute("SendingCount");
+									if(sendingCountText != null)
+										sendingCount = Convert.ToInt32(sendingCountText);
 										
 									uuid = reader.GetAttribute("Uuid");
 									break;
