@@ -1,7 +1,8 @@
 // Stand-in for the Grapevine REST server library (not served by the registry): a server on
 // HttpListener. Routes are the public methods marked [RestRoute] in classes marked [RestResource]
 // of the loaded assemblies; BasePath + PathInfo is matched segment by segment, and a segment
-// written as [name] is a path parameter. Requests are handled one at a time.
+// written as [name] is a path parameter. Requests are handled one at a time; Stop waits for the
+// one in hand.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -49,6 +50,9 @@ namespace Grapevine.Core.Server
                 listener.Close();
                 listener = null;
             }
+            // A route may go on working after it has answered; it is let finish.
+            if (thread != null && thread != Thread.CurrentThread)
+                thread.Join();
         }
 
         public void ThreadSafeStop()
