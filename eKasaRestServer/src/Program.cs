@@ -65,7 +65,7 @@ namespace eKasaRestServer
                                 server.ThreadSafeStop();
                             }
                         }
-                        catch (System.Threading.ThreadInterruptedException exc) { }
+                        catch (System.Threading.ThreadInterruptedException) { }
                     }
                 }
             }

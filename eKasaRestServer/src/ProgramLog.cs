@@ -109,7 +109,7 @@ namespace eKasaRestServer
                     var identity = prireTiaDriver.EKasaDriver.GetIdentityData();
                     stringBuilder.AppendLine($" Name: {identity.getCorporateBodyFullName()}");
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     stringBuilder.AppendLine(" Name: NULL");
                 }
@@ -134,7 +134,7 @@ namespace eKasaRestServer
                 PrireTia.PrireTia.ChduDriver.StopDevice();
                 return stringBuilder.ToString();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 PrireTia.PrireTia.ChduDriver.StopDevice();
                 // On failure, the marker line and the error data go into the file, so the log call
@@ -158,7 +158,7 @@ namespace eKasaRestServer
                     var identity = prireTiaDriver.EKasaDriver.GetIdentityData();
                     stringBuilder.AppendLine($" Name: {identity.getCorporateBodyFullName()}");
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     stringBuilder.AppendLine(" Name: NULL");
                 }
@@ -182,7 +182,7 @@ namespace eKasaRestServer
                 PrireTia.PrireTia.ChduDriver.StopDevice();
                 return stringBuilder.ToString();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 PrireTia.PrireTia.ChduDriver.StopDevice();
                 return $"\nERROR WHILE WRITING REQUEST{Environment.NewLine} IP: {caption}{Environment.NewLine} Date: {code}{Environment.NewLine} Data{Environment.NewLine} {stacktrace}";
@@ -210,7 +210,7 @@ namespace eKasaRestServer
                     client.UploadFile(folder + "error-" + exceptionChar.Aggregate(identity.getCorporateBodyFullName(), (name, c) => name.Replace(c, '-')) + ".log", WebRequestMethods.Ftp.UploadFile, logFilePath);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }

@@ -95,7 +95,7 @@ namespace eKasaRestServer
                     return context;
                 }
             }
-            catch (Exception exc)
+            catch (Exception)
             {
                 printerStatus = "Nepripojené";
                 XmlHandler.CreateErrorResponseToPohoda(XmlHandler.UuidValue, 1);

@@ -148,7 +148,7 @@ namespace PrireTia.WebClient
                 bool isValid = signedXml.CheckSignature(cert, false);
                 return isValid;
             }
-            catch (Exception ex) 
+            catch (Exception) 
             { 
                 return false; 
             }
